@@ -1,0 +1,6 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface IAppPaths
+{
+    string SettingsDirectory { get; }
+}

@@ -1,0 +1,10 @@
+using Talrelix.Core.Models;
+
+namespace Talrelix.Core.Abstractions;
+
+public interface IAppUpdateClient
+{
+    Task<AppUpdateManifest> GetManifestAsync(
+        AppUpdatePlatform platform,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface IDebugAppAccessService
+{
+    Task GrantLocalAccessAsync(CancellationToken cancellationToken = default);
+
+    Task GrantSupporterAccessAsync(CancellationToken cancellationToken = default);
+}

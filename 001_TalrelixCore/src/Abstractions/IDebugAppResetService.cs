@@ -1,0 +1,6 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface IDebugAppResetService
+{
+    Task ResetLocalDataAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+using Talrelix.Core.Models;
+
+namespace Talrelix.Core.Abstractions;
+
+public interface IKeyboardShortcutDisplayService
+{
+    string Format(KeyboardShortcut shortcut);
+}

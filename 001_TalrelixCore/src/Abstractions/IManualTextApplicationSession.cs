@@ -1,0 +1,6 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface IManualTextApplicationSession
+{
+    string CompletionMessage { get; }
+}

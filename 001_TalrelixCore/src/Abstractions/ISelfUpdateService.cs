@@ -1,0 +1,10 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface ISelfUpdateService
+{
+    bool IsAvailable { get; }
+
+    Task StartAsync(CancellationToken cancellationToken = default);
+
+    Task CheckForUpdatesAsync(CancellationToken cancellationToken = default);
+}

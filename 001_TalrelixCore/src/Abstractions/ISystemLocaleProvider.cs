@@ -1,0 +1,8 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface ISystemLocaleProvider
+{
+    string GetLanguage();
+
+    string GetCountryCode();
+}

@@ -1,0 +1,6 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface ITextSelectionService
+{
+    Task<ITextSelectionSession?> CaptureAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace Talrelix.Core.Abstractions;
+
+public interface ITrustedTimeProvider
+{
+    Task<DateTimeOffset?> GetUtcNowAsync(CancellationToken cancellationToken = default);
+}

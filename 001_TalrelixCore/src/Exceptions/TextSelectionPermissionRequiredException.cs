@@ -1,0 +1,9 @@
+namespace Talrelix.Core.Exceptions;
+
+public sealed class TextSelectionPermissionRequiredException : Exception
+{
+    public TextSelectionPermissionRequiredException(string message)
+        : base(message)
+    {
+    }
+}

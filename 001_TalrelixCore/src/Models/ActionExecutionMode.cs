@@ -1,0 +1,9 @@
+namespace Talrelix.Core.Models;
+
+public enum ActionExecutionMode
+{
+    TransformSelection,
+    GenerateAndInsert,
+    GenerateAndCopy,
+    ShowResponse,
+}

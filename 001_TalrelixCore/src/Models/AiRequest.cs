@@ -1,0 +1,3 @@
+namespace Talrelix.Core.Models;
+
+public sealed record AiRequest(string SelectedText, string Prompt);

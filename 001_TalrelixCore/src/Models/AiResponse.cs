@@ -1,0 +1,3 @@
+namespace Talrelix.Core.Models;
+
+public sealed record AiResponse(string ReplacementText);

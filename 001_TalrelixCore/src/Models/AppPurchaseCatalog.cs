@@ -1,0 +1,44 @@
+namespace Talrelix.Core.Models;
+
+/// <summary>
+/// Defines product identifiers and their entitlement semantics.
+/// </summary>
+public static class AppPurchaseCatalog
+{
+    public const string TrialProductId = "trial_7_days_v2";
+
+    public const string StandardUnlockProductId = "full_unlock";
+
+    public const string SupporterUnlockProductId = "full_unlock_supporter";
+
+    public const string CloudSubscriptionProductId = "rewrite.cloud.monthly";
+
+    public const string CloudTopUpProductId = "rewrite.cloud.topup";
+
+    public static IReadOnlySet<string> PurchasableProductIds { get; } = new HashSet<string>(
+    [
+        TrialProductId,
+        StandardUnlockProductId,
+        SupporterUnlockProductId,
+        CloudSubscriptionProductId,
+        CloudTopUpProductId
+    ], StringComparer.Ordinal);
+
+    public static IReadOnlySet<string> UnlockingProductIds { get; } = new HashSet<string>(
+    [
+        StandardUnlockProductId,
+        SupporterUnlockProductId
+    ], StringComparer.Ordinal);
+
+    /// <summary>
+    /// Products that are allowed to influence Cloud Access entitlement state.
+    /// 为什么要让云端权益列表显式维护：
+    /// 避免把无关的非消耗型商品误判为云端权益。
+    /// </summary>
+    public static IReadOnlySet<string> CloudProductIds { get; } = new HashSet<string>(
+    [
+        TrialProductId,
+        CloudSubscriptionProductId,
+        CloudTopUpProductId
+    ], StringComparer.Ordinal);
+}

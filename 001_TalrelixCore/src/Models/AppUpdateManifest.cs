@@ -1,0 +1,5 @@
+using System;
+
+namespace Talrelix.Core.Models;
+
+public sealed record AppUpdateManifest(string LatestVersion, bool IsImportant, Uri StoreUrl);

@@ -1,0 +1,3 @@
+namespace Talrelix.Core.Models;
+
+public readonly record struct DesktopPoint(int X, int Y);

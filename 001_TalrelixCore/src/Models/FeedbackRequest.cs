@@ -1,0 +1,7 @@
+namespace Talrelix.Core.Models;
+
+public sealed record FeedbackRequest(
+    FeedbackCategory Category,
+    string Title,
+    string Message,
+    string? ContactEmail = null);

@@ -1,0 +1,8 @@
+namespace Talrelix.Core.Models;
+
+public enum RewriteActionType
+{
+    Ai,
+    SecurePassword,
+    Guid,
+}

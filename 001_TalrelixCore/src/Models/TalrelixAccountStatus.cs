@@ -1,0 +1,9 @@
+using System;
+using System.Text.Json;
+
+namespace Talrelix.Core.Models;
+
+public sealed record TalrelixAccountStatus(
+    bool IsSignedIn,
+    Guid? AccountId,
+    string? Email);

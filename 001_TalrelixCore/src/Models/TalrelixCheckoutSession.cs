@@ -1,0 +1,6 @@
+namespace Talrelix.Core.Models;
+
+public sealed record TalrelixCheckoutSession(
+    Guid AttemptId,
+    Uri CheckoutUri,
+    DateTimeOffset ExpiresAt);

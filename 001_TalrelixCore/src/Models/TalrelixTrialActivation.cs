@@ -1,0 +1,5 @@
+namespace Talrelix.Core.Models;
+
+public sealed record TalrelixTrialActivation(
+    DateTimeOffset StartsAt,
+    DateTimeOffset EndsAt);

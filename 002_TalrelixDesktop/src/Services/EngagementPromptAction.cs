@@ -1,0 +1,10 @@
+using Talrelix.Core.Models;
+
+namespace Talrelix.Desktop.Services;
+
+internal enum EngagementPromptAction
+{
+    None,
+    Feedback,
+    StoreReview
+}

@@ -1,0 +1,8 @@
+using Talrelix.Core.Models;
+
+namespace Talrelix.Desktop.Services;
+
+public interface IAppUpdatePlatformProvider
+{
+    AppUpdatePlatform? GetCurrentPlatform();
+}

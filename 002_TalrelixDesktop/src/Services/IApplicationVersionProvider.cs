@@ -1,0 +1,6 @@
+namespace Talrelix.Desktop.Services;
+
+public interface IApplicationVersionProvider
+{
+    ApplicationVersionInfo GetVersion();
+}

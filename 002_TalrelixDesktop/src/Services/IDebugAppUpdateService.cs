@@ -1,0 +1,6 @@
+namespace Talrelix.Desktop.Services;
+
+public interface IDebugAppUpdateService
+{
+    Task SimulateAsync(bool isImportant);
+}

@@ -1,0 +1,6 @@
+namespace Talrelix.Desktop.Services;
+
+public interface IDebugCrashService
+{
+    void TriggerFatalCrash();
+}

@@ -1,0 +1,6 @@
+namespace Talrelix.Desktop.Services;
+
+public interface IExternalUriLauncher
+{
+    Task OpenAsync(Uri uri, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+namespace Talrelix.Desktop.Services;
+
+public interface IStoreReviewService
+{
+    bool IsAvailable { get; }
+
+    bool TryRequestReview();
+}

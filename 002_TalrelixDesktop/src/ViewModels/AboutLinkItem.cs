@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net.Mail;
+using System.Runtime.CompilerServices;
+
+using Avalonia.Media;
+
+using CommunityToolkit.Mvvm.Input;
+
+using Microsoft.Extensions.DependencyInjection;
+
+using Talrelix.Core.Automation;
+using Talrelix.Core.Container;
+using Talrelix.Core.Logging;
+
+namespace Talrelix.Desktop.ViewModels;
+
+public sealed record AboutLinkItem(string Label, Uri Uri, string IconPath);

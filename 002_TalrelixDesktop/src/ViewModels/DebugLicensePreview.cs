@@ -1,0 +1,9 @@
+namespace Talrelix.Desktop.ViewModels;
+
+internal enum DebugLicensePreview
+{
+    StandardPurchase,
+    SupporterPurchase,
+    CloudSubscription,
+    CloudTopUp
+}

@@ -1,0 +1,7 @@
+namespace Talrelix.Desktop.ViewModels;
+
+public enum RatingPromptResult
+{
+    Closed,
+    OpenFeedback
+}

@@ -1,0 +1,8 @@
+namespace Talrelix.Desktop.ViewModels;
+
+public enum RatingPromptStep
+{
+    Question,
+    Enjoyed,
+    NotEnjoyed
+}

@@ -1,0 +1,7 @@
+using Talrelix.Core.Models;
+
+namespace Talrelix.Desktop.ViewModels;
+
+public sealed record AiProviderOption(string Id, string DisplayName, bool IsRecommended);
+
+public sealed record FeedbackCategoryOption(FeedbackCategory Category, string Label);

@@ -1,0 +1,3 @@
+namespace GardaNo.SDK.DotNet;
+
+public sealed record GardaNoSurveyOption(string Key, string Label);

@@ -1,0 +1,7 @@
+namespace GardaNo.SDK.DotNet.Internal;
+
+internal enum PendingItemType
+{
+    Json,
+    Upload
+}
