@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
 using Talrelix.Core.Abstractions;
+using Talrelix.Core.Exceptions;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;
 using Talrelix.Core.Services;
@@ -258,7 +259,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         {
             return PublishQuotaStatus(await GetStatusCoreAsync(cancellationToken).ConfigureAwait(false));
         }
-        catch (TalrelixCloudException exception) when (exception.Code == "subscription_inactive")
+        catch (TalrelixCloudAccessException exception) when (exception.Code == "subscription_inactive")
         {
             await SynchronizeEntitlementsAsync(cancellationToken).ConfigureAwait(false);
             return PublishQuotaStatus(await GetStatusCoreAsync(cancellationToken).ConfigureAwait(false));
@@ -283,7 +284,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         {
             return await RewriteWithEntitlementRecoveryAsync(body, cancellationToken).ConfigureAwait(false);
         }
-        catch (TalrelixCloudException exception) when (exception.Code == "quota_exhausted")
+        catch (TalrelixCloudAccessException exception) when (exception.Code == "quota_exhausted")
         {
             await RefreshQuotaStatusSafelyAsync(cancellationToken).ConfigureAwait(false);
             throw;
@@ -296,7 +297,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         {
             return await RewriteCoreAsync(body, cancellationToken).ConfigureAwait(false);
         }
-        catch (TalrelixCloudException exception) when (exception.Code == "subscription_inactive")
+        catch (TalrelixCloudAccessException exception) when (exception.Code == "subscription_inactive")
         {
             // The cloud can authorize a request while its signed entitlement lease
             // is being renewed; reconcile once and retry instead of surfacing the
@@ -411,7 +412,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
                 throw CreateConnectionException(exception);
             }
 
-            if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0)
+            if (response.StatusCode != HttpStatusCode.Unauthorized)
             {
                 return response;
             }
@@ -424,7 +425,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
             _entitlementsSynchronized = false;
         }
 
-        throw new TalrelixCloudException("invalid_installation_token", AppLocalizer.Get("Cloud_AuthenticationFailed"), 401);
+        throw new TalrelixCloudAccessException("invalid_installation_token", AppLocalizer.Get("Cloud_AuthenticationFailed"), 401);
     }
 
     private async Task<InstallationSession> EnsureInstallationAsync(CancellationToken cancellationToken)
@@ -514,14 +515,14 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         try
         {
             var value = await response.Content.ReadFromJsonAsync<T>(cancellationToken).ConfigureAwait(false);
-            return value ?? throw new TalrelixCloudException(
+            return value ?? throw new TalrelixCloudAccessException(
                 "invalid_response",
                 AppLocalizer.Get("Cloud_InvalidResponse"),
                 (int)response.StatusCode);
         }
         catch (JsonException exception)
         {
-            throw new TalrelixCloudException(
+            throw new TalrelixCloudAccessException(
                 "invalid_response",
                 AppLocalizer.Get("Cloud_InvalidResponse"),
                 (int)response.StatusCode,
@@ -529,7 +530,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         }
         catch (NotSupportedException exception)
         {
-            throw new TalrelixCloudException(
+            throw new TalrelixCloudAccessException(
                 "invalid_response",
                 AppLocalizer.Get("Cloud_InvalidResponse"),
                 (int)response.StatusCode,
@@ -537,7 +538,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         }
     }
 
-    private static async Task<TalrelixCloudException> CreateExceptionAsync(
+    private static async Task<TalrelixCloudAccessException> CreateExceptionAsync(
         HttpResponseMessage response,
         CancellationToken cancellationToken)
     {
@@ -558,7 +559,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         }
 
         code ??= "cloud_request_failed";
-        return new TalrelixCloudException(code, GetErrorMessage(code), (int)response.StatusCode);
+        return new TalrelixCloudAccessException(code, GetErrorMessage(code), (int)response.StatusCode);
     }
 
     private static string GetErrorMessage(string code)
@@ -594,11 +595,11 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
         };
     }
 
-    private static TalrelixCloudException CreateConnectionException(Exception exception)
+    private static TalrelixCloudAccessException CreateConnectionException(Exception exception)
     {
         const string code = "cloud_connection_failed";
         string message = AppLocalizer.Get("Cloud_ConnectionFailed");
-        return new TalrelixCloudException(code, message, innerException: exception);
+        return new TalrelixCloudAccessException(code, message, innerException: exception);
     }
 
     public static Uri GetConfiguredBaseUri()

@@ -1,7 +1,5 @@
 using System.Collections.Frozen;
 
-using Talrelix.Core.Extensions;
-
 namespace Talrelix.Core.Localization;
 
 /// <summary>

@@ -67,7 +67,7 @@ public sealed record AppAccessStatus
     /// </summary>
     public bool TrialHasStarted { get; init; }
 
-    public bool HasStartedTrial => TrialHasStarted && Kind != AppAccessKind.NotStarted;
+    public bool HasStartedTrial => TrialHasStarted && Kind != AppAccessKind.TrialNotStarted;
 
     public bool IsTrialActive => HasStartedTrial && Kind == AppAccessKind.Trial;
 
@@ -76,13 +76,13 @@ public sealed record AppAccessStatus
     public bool HasPermanentUnlock => AppPurchaseCatalog.UnlockingProductIds.Contains(PurchasedProductId ?? string.Empty);
 
     public bool HasActiveCloudSubscription =>
-        CloudSubscriptionState is CloudSubscriptionState.Active or CloudSubscriptionState.Canceled;
+        CloudSubscriptionState is CloudSubscriptionState.Active or CloudSubscriptionState.Canceling;
 
     public bool HasActiveCloudTrial => HasStartedTrial && TrialRemaining > TimeSpan.Zero;
 
     public bool HasStoreCloudAccess => HasActiveCloudTrial || HasActiveCloudSubscription;
 
-    public bool HasAccess => Kind is AppAccessKind.Trial or AppAccessKind.PurchasedLifetime
+    public bool HasAccess => Kind is AppAccessKind.Trial or AppAccessKind.Purchased
         or AppAccessKind.PurchasedSupporter
         or AppAccessKind.Complimentary;
 

@@ -15,7 +15,7 @@ public sealed record RewriteActionExample(
 	{
 		Id = Id,
 		Name = Name,
-		Prompt = Type == RewriteActionType.Rewrite ? Prompt : string.Empty,
+		Prompt = Type == RewriteActionType.Ai ? Prompt : string.Empty,
 		Type = Type,
 		PasswordOptions = PasswordOptions is null
 			? null
@@ -24,7 +24,7 @@ public sealed record RewriteActionExample(
 				Length = PasswordOptions.Length,
 				SpecialCharacters = PasswordOptions.SpecialCharacters
 			},
-		ExecutionMode = Type == RewriteActionType.Rewrite ? ExecutionMode : ActionExecutionMode.MainPlacement,
+		ExecutionMode = Type == RewriteActionType.Ai ? ExecutionMode : ActionExecutionMode.GenerateAndInsert,
 		IconKey = IconKey,
 		IsEnabled = true,
 		Order = order

@@ -30,6 +30,7 @@ public enum AppAccessKind
     Trial,
     TrialExpired,
     Purchased,
+    PurchasedSupporter,
     Subscribed,
     Complimentary,
 }
@@ -65,6 +66,7 @@ public enum CloudSubscriptionState
 {
     Missing,
     Active,
+    Canceling,
     GracePeriod,
     Expired,
     Revoked,

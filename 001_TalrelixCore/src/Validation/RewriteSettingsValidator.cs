@@ -177,7 +177,7 @@ public static class RewriteSettingsValidator
     /// </summary>
     private static void NormalizeActionConfiguration(RewriteAction action)
     {
-        if (action.Type == RewriteActionType.Rewrite)
+        if (action.Type == RewriteActionType.Ai)
         {
             action.Prompt = RequireText(action.Prompt, "Action prompts cannot be empty.");
             action.PasswordOptions = null;

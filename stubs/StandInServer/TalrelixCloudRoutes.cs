@@ -1,0 +1,8 @@
+namespace Talrelix.StandInServer;
+
+internal static class TalrelixCloudRoutes
+{
+    public static void MapTalrelixCloud(this WebApplication app)
+    {
+    }
+}
