@@ -138,7 +138,7 @@ internal sealed partial class GardaNoDiagnosticsService : IAppDiagnosticsService
         var result = await _client.Feedback.SendFeedbackAsync(
             feedback.Category == FeedbackCategory.Bug
                 ? GardaNoFeedbackType.Bug
-                : GardaNoFeedbackType.Feedback,
+                : GardaNoFeedbackType.Suggestion,
             title,
             message,
             NormalizeOptional(feedback.ContactEmail),

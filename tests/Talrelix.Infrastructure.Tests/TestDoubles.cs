@@ -1,0 +1,45 @@
+using Talrelix.Core.Abstractions;
+
+namespace Talrelix.Infrastructure.Tests;
+
+/// <summary>A per-test settings folder under the temporary directory, removed on dispose.</summary>
+internal sealed class TemporaryAppPaths : IAppPaths, IDisposable
+{
+    public string SettingsDirectory { get; } =
+        Path.Combine(Path.GetTempPath(), "talrelix-tests", Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(SettingsDirectory))
+        {
+            Directory.Delete(SettingsDirectory, recursive: true);
+        }
+    }
+}
+
+internal sealed class MemorySecretStore : ISecretStore
+{
+    public Dictionary<string, string> Values { get; } = new(StringComparer.Ordinal);
+
+    public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
+        Task.FromResult(Values.GetValueOrDefault(key));
+
+    public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
+    {
+        Values[key] = value;
+        return Task.CompletedTask;
+    }
+
+    public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
+    {
+        Values.Remove(key);
+        return Task.CompletedTask;
+    }
+}
+
+internal sealed class ManualTimeProvider(DateTimeOffset utcNow) : TimeProvider
+{
+    public DateTimeOffset UtcNow { get; set; } = utcNow;
+
+    public override DateTimeOffset GetUtcNow() => UtcNow;
+}
