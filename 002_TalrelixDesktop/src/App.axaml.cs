@@ -80,7 +80,7 @@ public sealed partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
         _ = InitializeDiagnosticsAsync(services);
 
-        if (TryGetFeature<IActivatableLifetime>() is { } activatable)
+        if (this.TryGetFeature<IActivatableLifetime>() is { } activatable)
         {
             SubscribeToActivation(new AvaloniaApplicationActivationSource(activatable));
         }

@@ -23,7 +23,16 @@ public static class TalrelixAppHost
     /// </summary>
     public static int Run(string[] args, IServiceProvider services)
     {
+        Configure(args, services);
+        return BuildAvaloniaApp()
+            .StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
+    }
 
+    /// <summary>
+    /// Applies the saved language and hands the services and the start mode to <see cref="App"/>.
+    /// </summary>
+    internal static void Configure(string[] args, IServiceProvider services)
+    {
         ArgumentNullException.ThrowIfNull(args);
         ArgumentNullException.ThrowIfNull(services);
 
@@ -32,8 +41,6 @@ public static class TalrelixAppHost
             args,
             static arg => StringComparer.OrdinalIgnoreCase.Equals(arg, BackgroundArgument));
         App.ConfigureServices(services, startInBackground, settings);
-        return BuildAvaloniaApp()
-            .StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
     }
 
     /// <summary>

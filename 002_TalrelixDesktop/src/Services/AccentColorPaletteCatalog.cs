@@ -38,7 +38,7 @@ public static class AccentColorPaletteCatalog
             Color.Parse("#1D3A62"),
             Color.Parse("#1E2632")),
         new(
-            AccentColorPreference.Teal,
+            AccentColorPreference.Green,
             Color.Parse("#047857"),
             Color.Parse("#065F46"),
             Color.Parse("#6EE7B7"),

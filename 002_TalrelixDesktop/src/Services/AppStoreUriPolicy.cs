@@ -14,8 +14,8 @@ internal static partial class AppStoreUriPolicy
 && uri.IsDefaultPort
             && platform switch
             {
-                AppUpdatePlatform.MacAppStore => IsMacAppStoreUri(uri),
-                AppUpdatePlatform.MicrosoftStore => IsMicrosoftStoreUri(uri),
+                AppUpdatePlatform.MacOs => IsMacAppStoreUri(uri),
+                AppUpdatePlatform.Windows => IsMicrosoftStoreUri(uri),
                 _ => false
             };
     }

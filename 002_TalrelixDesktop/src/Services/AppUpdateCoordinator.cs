@@ -91,7 +91,7 @@ public sealed partial class AppUpdateCoordinator : ObservableObject,
         }
 
         var sequence = Interlocked.Increment(ref _debugSimulationSequence);
-        var storeUri = platform is AppUpdatePlatform.Macos
+        var storeUri = platform is AppUpdatePlatform.MacOs
             ? new Uri("https://apps.apple.com/app/talrelix/id000000000")
             : new Uri("ms-windows-store://pdp/?ProductId=DEBUG");
 

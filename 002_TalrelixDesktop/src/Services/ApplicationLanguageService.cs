@@ -16,13 +16,13 @@ public sealed class ApplicationLanguageService : IApplicationLanguageService
         _systemLanguageTag = localeProvider?.GetLanguage() ?? CultureInfo.CurrentUICulture.Name;
     }
 
-    public LanguagePreference Current { get; private set; } = LanguagePreference.Automatic;
+    public LanguagePreference Current { get; private set; } = LanguagePreference.System;
 
     public void Apply(LanguagePreference preference)
     {
         if (!Enum.IsDefined(preference))
         {
-            preference = LanguagePreference.Automatic;
+            preference = LanguagePreference.System;
         }
 
         Current = preference;

@@ -305,7 +305,7 @@ public sealed class WindowManager : IWindowManager
         }
     }
 
-    public async Task<ActionEditorResult> ShowActionEditorAsync(RewriteAction? action = null)
+    public async Task<ActionEditorResult?> ShowActionEditorAsync(RewriteAction? action = null)
     {
         EnsureAttached();
 
@@ -322,7 +322,7 @@ public sealed class WindowManager : IWindowManager
             Icon = AppIconFactory.Create()
         };
 
-        return await window.ShowDialog<ActionEditorResult>(_settingsWindow).ConfigureAwait(true);
+        return await window.ShowDialog<ActionEditorResult?>(_settingsWindow).ConfigureAwait(true);
     }
 
     public void Quit()

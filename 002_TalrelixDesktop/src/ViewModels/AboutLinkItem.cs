@@ -9,10 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 
 using Microsoft.Extensions.DependencyInjection;
 
-using Talrelix.Core.Automation;
-using Talrelix.Core.Container;
-using Talrelix.Core.Logging;
-
 namespace Talrelix.Desktop.ViewModels;
 
 public sealed record AboutLinkItem(string Label, Uri Uri, string IconPath);

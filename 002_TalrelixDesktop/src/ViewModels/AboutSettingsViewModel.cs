@@ -63,8 +63,8 @@ public sealed partial class AboutSettingsViewModel : ViewModelBase
 
         FeedbackCategories =
         [
-            new FeedbackCategoryOption(FeedbackCategory.Comment, AppLocalizer.Get("About_CommentOrSuggestion")),
-            new FeedbackCategoryOption(FeedbackCategory.BugReport, AppLocalizer.Get("About_BugReport"))
+            new FeedbackCategoryOption(FeedbackCategory.Suggestion, AppLocalizer.Get("About_CommentOrSuggestion")),
+            new FeedbackCategoryOption(FeedbackCategory.Bug, AppLocalizer.Get("About_BugReport"))
         ];
         Links =
         [
@@ -252,6 +252,7 @@ public sealed partial class AboutSettingsViewModel : ViewModelBase
 
     private void TriggerFatalCrash()
     {
+        _debugCrashService?.TriggerFatalCrash();
     }
 
     private static bool IsValidOptionalEmail(string? value) =>

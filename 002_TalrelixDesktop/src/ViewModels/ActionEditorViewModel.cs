@@ -27,8 +27,8 @@ public sealed partial class ActionEditorViewModel : ViewModelBase
         _promptImprovementService = promptImprovementService;
         name = source?.Name ?? string.Empty;
         prompt = source?.Prompt ?? string.Empty;
-        selectedActionType = ActionTypes.First(option => option.Value == (source?.Type ?? RewriteActionType.AI));
-        selectedExecutionMode = ExecutionModes.First(option => option.Value == (source?.ExecutionMode ?? ActionExecutionMode.Transform));
+        selectedActionType = ActionTypes.First(option => option.Value == (source?.Type ?? RewriteActionType.Ai));
+        selectedExecutionMode = ExecutionModes.First(option => option.Value == (source?.ExecutionMode ?? ActionExecutionMode.TransformSelection));
         passwordLength = source?.PasswordOptions?.Length ?? 24;
         passwordSpecialCharacters = source?.PasswordOptions?.SpecialCharacters ?? "._-@%+=";
     }
@@ -57,20 +57,20 @@ public sealed partial class ActionEditorViewModel : ViewModelBase
 
     public IReadOnlyList<RewriteActionTypeOption> ActionTypes { get; } =
     [
-        new(RewriteActionType.AI, AppLocalizer.Get("Editor_TypeAI")),
+        new(RewriteActionType.Ai, AppLocalizer.Get("Editor_TypeAI")),
         new(RewriteActionType.SecurePassword, AppLocalizer.Get("Editor_TypePassword")),
         new(RewriteActionType.Guid, AppLocalizer.Get("Editor_TypeGuid"))
     ];
 
     public IReadOnlyList<ActionExecutionModeOption> ExecutionModes { get; } =
     [
-        new(ActionExecutionMode.Transform, AppLocalizer.Get("Editor_ModeTransform")),
-        new(ActionExecutionMode.Generate, AppLocalizer.Get("Editor_ModeGenerate")),
-        new(ActionExecutionMode.Copy, AppLocalizer.Get("Editor_ModeCopy")),
+        new(ActionExecutionMode.TransformSelection, AppLocalizer.Get("Editor_ModeTransform")),
+        new(ActionExecutionMode.GenerateAndInsert, AppLocalizer.Get("Editor_ModeGenerate")),
+        new(ActionExecutionMode.GenerateAndCopy, AppLocalizer.Get("Editor_ModeCopy")),
         new(ActionExecutionMode.ShowResponse, AppLocalizer.Get("Editor_ModeShowResponse"))
     ];
 
-    public bool IsAiAction => SelectedActionType.Value == RewriteActionType.AI;
+    public bool IsAiAction => SelectedActionType.Value == RewriteActionType.Ai;
     public bool IsSecurePasswordAction => SelectedActionType.Value == RewriteActionType.SecurePassword;
     public bool IsGuidAction => SelectedActionType.Value == RewriteActionType.Guid;
 
@@ -131,7 +131,7 @@ public sealed partial class ActionEditorViewModel : ViewModelBase
             Prompt = IsAiAction ? prompt : string.Empty,
             Type = SelectedActionType.Value,
             PasswordOptions = passwordOptions,
-            ExecutionMode = IsAiAction ? SelectedExecutionMode.Value : ActionExecutionMode.Generate,
+            ExecutionMode = IsAiAction ? SelectedExecutionMode.Value : ActionExecutionMode.GenerateAndInsert,
             IconKey = _source?.IconKey,
             IsEnabled = _source?.IsEnabled ?? true,
             Order = _source?.Order ?? 0
@@ -271,9 +271,9 @@ public sealed partial class ActionEditorViewModel : ViewModelBase
 
     partial void OnSelectedActionTypeChanged(RewriteActionTypeOption value)
     {
-        if (value.Value != RewriteActionType.AI)
+        if (value.Value != RewriteActionType.Ai)
         {
-            ExecutionMode = ActionExecutionMode.Generate;
+            ExecutionMode = ActionExecutionMode.GenerateAndInsert;
         }
         ClearImprovementState();
         ImprovementMessage = null;

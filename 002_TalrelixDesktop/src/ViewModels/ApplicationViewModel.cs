@@ -24,7 +24,7 @@ public sealed partial class ApplicationViewModel : ViewModelBase, IDisposable
     private static readonly TimeSpan CloudUsageCacheDuration = TimeSpan.FromMinutes(5);
     private volatile bool _usesTalrelixCloud;
     private volatile bool _disposed;
-    private AccentColorPreference _accentColor = AccentColorPreference.System;
+    private AccentColorPreference _accentColor = AccentColorPreference.Purple;
     private int? _iconUsagePercent;
     private AccentColorPreference? _iconAccentColor;
     private string? _iconQuotaLevel;

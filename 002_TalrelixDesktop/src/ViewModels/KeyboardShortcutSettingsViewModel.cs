@@ -103,7 +103,7 @@ public sealed partial class KeyboardShortcutSettingsViewModel : ViewModelBase
         ArgumentNullException.ThrowIfNull(candidate);
         try
         {
-            _ = KeyboardShortcutValidator.ValidateAndNormalize(candidate);
+            KeyboardShortcutValidator.ValidateAndNormalize(candidate);
         }
         catch (SettingsValidationException exception)
         {

@@ -37,7 +37,7 @@ internal static class RewriteActionDisplay
     {
         return action.Type switch
         {
-            RewriteActionType.Password => AppLocalizer.Format(
+            RewriteActionType.SecurePassword => AppLocalizer.Format(
                 "Action_PasswordSummary",
                 action.PasswordOptions?.Length ?? 24),
             RewriteActionType.Guid => AppLocalizer.Get("Action_GuidSummary"),
@@ -49,9 +49,9 @@ internal static class RewriteActionDisplay
     {
         return action.ExecutionMode switch
         {
-            ActionExecutionMode.ReplaceSelection => AppLocalizer.Get("Action_ReplaceSelection"),
-            ActionExecutionMode.InsertAtCursor => AppLocalizer.Get("Action_InsertAtCursor"),
-            ActionExecutionMode.CopyToClipboard => AppLocalizer.Get("Action_CopyToClipboard"),
+            ActionExecutionMode.TransformSelection => AppLocalizer.Get("Action_ReplaceSelection"),
+            ActionExecutionMode.GenerateAndInsert => AppLocalizer.Get("Action_InsertAtCursor"),
+            ActionExecutionMode.GenerateAndCopy => AppLocalizer.Get("Action_CopyToClipboard"),
             ActionExecutionMode.ShowResponse => AppLocalizer.Get("Action_ShowResponse"),
             _ => AppLocalizer.Get("Action_InsertAtCursor")
         };

@@ -67,11 +67,13 @@ public sealed partial class RewritePopupViewModel : ViewModelBase
     public IReadOnlyList<PopupExecutionModeOption> ExecutionModeOverrides { get; } =
     [
         new(null, AppLocalizer.Get("Popup_DefaultBehavior")),
-        new(ActionExecutionMode.ReplaceSelection, AppLocalizer.Get("Action_ReplaceSelection")),
-        new(ActionExecutionMode.InsertAtCursor, AppLocalizer.Get("Action_InsertAtCursor")),
-        new(ActionExecutionMode.CopyToClipboard, AppLocalizer.Get("Action_CopyToClipboard")),
-        new(ActionExecutionMode.ShowResult, AppLocalizer.Get("Action_ShowResponse"))
+        new(ActionExecutionMode.TransformSelection, AppLocalizer.Get("Action_ReplaceSelection")),
+        new(ActionExecutionMode.GenerateAndInsert, AppLocalizer.Get("Action_InsertAtCursor")),
+        new(ActionExecutionMode.GenerateAndCopy, AppLocalizer.Get("Action_CopyToClipboard")),
+        new(ActionExecutionMode.ShowResponse, AppLocalizer.Get("Action_ShowResponse"))
     ];
+
+    public bool HasExecutionModeOverride => SelectedExecutionModeOverride?.Value is not null;
 
     public string CustomPromptBehaviorLabel => AppLocalizer.Format(
         "Popup_CustomPromptBehavior",
@@ -92,7 +94,7 @@ public sealed partial class RewritePopupViewModel : ViewModelBase
         _loadedActions.Clear();
         var hasSelectedText = !string.IsNullOrWhiteSpace(selectedText);
         foreach (var action in settings.Actions
-            .Where(action => action.IsEnabled && (includeAllActions || hasSelectedText || action.ExecutionMode != ActionExecutionMode.ReplaceSelection))
+            .Where(action => action.IsEnabled && (includeAllActions || hasSelectedText || action.ExecutionMode != ActionExecutionMode.TransformSelection))
             .OrderBy(action => action.Order))
         {
             _loadedActions.Add(RewriteActionExampleCatalog.CreateLocalizedCopy(action));
@@ -153,8 +155,8 @@ public sealed partial class RewritePopupViewModel : ViewModelBase
             Id = Guid.NewGuid(),
             Name = AppLocalizer.Get("Popup_CustomPromptActionName"),
             Prompt = prompt,
-            Type = RewriteActionType.Custom,
-            ExecutionMode = ActionExecutionMode.ShowResult,
+            Type = RewriteActionType.Ai,
+            ExecutionMode = ActionExecutionMode.ShowResponse,
             IsOneTimePrompt = true
         });
     }

@@ -8,7 +8,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using Talrelix.Core.Settings;
+using Talrelix.Desktop.ViewModels;
 
 namespace Talrelix.Desktop.Views;
 
@@ -18,7 +18,7 @@ public sealed partial class SettingsWindow : Window
     {
         var icon = new Avalonia.Controls.Shapes.Path
         {
-            [!Avalonia.Controls.Shapes.Path.DataProperty] = new ReflectionBinding(nameof(NavigationItem.IconPath)),
+            [!Avalonia.Controls.Shapes.Path.DataProperty] = new ReflectionBinding(nameof(NavigationSection.IconPath)),
             Classes = { "nav-glyph" },
             Width = 16,
             Height = 16,
@@ -38,7 +38,7 @@ public sealed partial class SettingsWindow : Window
             FontWeight = FontWeight.Medium,
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center,
-            [!Avalonia.Controls.TextBlock.TextProperty] = new ReflectionBinding(nameof(NavigationItem.Title)),
+            [!Avalonia.Controls.TextBlock.TextProperty] = new ReflectionBinding(nameof(NavigationSection.Title)),
             Classes = { "nav-label" }
         };
 
@@ -57,31 +57,5 @@ public sealed partial class SettingsWindow : Window
         panel.Children.Add(label);
 
         return panel;
-    }
-
-    private void HandleActionCardPointerMoved(PointerEventArgs e)
-    {
-        if (_draggedCard is null)
-            return;
-
-        var point = e.GetCurrentPoint(this);
-
-        Canvas.SetLeft(_dragGhost, point.Position.X - _dragOffset.X);
-        Canvas.SetTop(_dragGhost, point.Position.Y - _dragOffset.Y);
-        _dragGhost.IsVisible = true;
-
-        var cards = _settings.Bindings.List.Select(b => b.Card);
-
-        var pointerPosition = point.Position;
-
-        var closestToPointer = cards
-            .Where(card => card.Classes.Contains("action-card") && card != _draggedCard)
-            .Select(card => new { Card = card, Center = card.TranslatePoint(new Point(card.Bounds.Width / 2, card.Bounds.Height / 2), this) })
-            .OrderBy(candidate => Math.Abs(candidate.Center!.Value.Y - pointerPosition.Y))
-            .First();
-
-        var isAbove = closestToPointer.Center!.Value.Y < pointerPosition.Y;
-
-        Canvas.SetTop(_dragGhost, isAbove ? closestToPointer.Center!.Value.Y : closestToPointer.Center!.Value.Y - 70);
     }
 }

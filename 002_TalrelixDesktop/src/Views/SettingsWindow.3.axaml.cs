@@ -19,55 +19,6 @@ public sealed partial class SettingsWindow : Window
     private const string RefreshIconData = "M17.65,6.35 C16.2,4.9 14.21,4 12,4 C7.58,4 4,7.58 4,12 C4,16.42 7.58,20 12,20 C15.73,20 18.84,17.45 19.73,14 L17.65,14 C16.83,16.33 14.61,18 12,18 C8.69,18 6,15.31 6,12 C6,8.69 8.69,6 12,6 C13.66,6 15.14,6.69 16.22,7.78 L13,11 L20,11 L20,4 Z";
     private const string InfoIconData = "M11,17H13V11H11V17M12,2A10,10 0 1,0 12,22A10,10 0 0,0 12,2M12,20A8,8 0 1,1 12,4A8,8 0 0,1 12,20M11,7H13V9H11V7Z";
 
-    public SettingsWindow()
-    {
-        InitializeComponent();
-    }
-
-    private async void OnRecordShortcutClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not SettingsViewModel viewModel)
-        {
-            return;
-        }
-
-        NativeMenuService.SetKeyboardShortcutCaptureActive(true);
-        var previousShortcut = viewModel.Shortcut;
-
-        var paused = viewModel.TryPauseGlobalHotkey();
-
-        var capturedShortcut = await ShortcutCaptureDialog.ShowAsync(this, GlobalHotkeyService.GetShortcutDisplayText(viewModel.Shortcut));
-
-        if (paused)
-        {
-            viewModel.TryResumeGlobalHotkey();
-        }
-
-        if (capturedShortcut is not null)
-        {
-            viewModel.StatusMessage = Texts.Get("Shortcut_ApplyingShortcut");
-            var didApply = viewModel.ApplyCapturedShortcut(capturedShortcut);
-            if (!didApply)
-            {
-                viewModel.Shortcut.Key = previousShortcut.Key;
-                viewModel.Shortcut.UsesOption = previousShortcut.UsesOption;
-                viewModel.Shortcut.UsesCommand = previousShortcut.UsesCommand;
-                viewModel.Shortcut.UsesControl = previousShortcut.UsesControl;
-                viewModel.Shortcut.UsesShift = previousShortcut.UsesShift;
-            }
-        }
-        else
-        {
-            viewModel.Shortcut.Key = previousShortcut.Key;
-            viewModel.Shortcut.UsesOption = previousShortcut.UsesOption;
-            viewModel.Shortcut.UsesCommand = previousShortcut.UsesCommand;
-            viewModel.Shortcut.UsesControl = previousShortcut.UsesControl;
-            viewModel.Shortcut.UsesShift = previousShortcut.UsesShift;
-        }
-
-        NativeMenuService.SetKeyboardShortcutCaptureActive(false);
-    }
-
     private Control BuildSettingsContent()
     {
         var page = new StackPanel
@@ -542,11 +493,6 @@ public sealed partial class SettingsWindow : Window
     private static void BindInvalidClass(StyledElement element, string path)
     {
         element.BindClass("invalid", new ReflectionBinding(path), null);
-    }
-
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
-    {
-        target.Bind(property, target.GetResourceObservable(key));
     }
 
     private sealed class ValueTargetProvider : IServiceProvider, IProvideValueTarget

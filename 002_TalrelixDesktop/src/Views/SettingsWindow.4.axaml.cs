@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -11,6 +12,12 @@ namespace Talrelix.Desktop.Views;
 
 public sealed partial class SettingsWindow : Window
 {
+    private static IDataTemplate CreateAccentColorItemTemplate() =>
+        new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_3(null!));
+
+    private static IDataTemplate CreateProviderItemTemplate() =>
+        new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_4(null!));
+
     private partial class XamlClosure_3
     {
         public static object Build_3(IServiceProvider serviceProvider)

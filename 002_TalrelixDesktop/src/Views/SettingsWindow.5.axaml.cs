@@ -12,9 +12,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using Talrelix.Core;
-using Talrelix.Core.Actions;
-using Talrelix.Core.Configuration;
+using Talrelix.Core.Localization;
 using Talrelix.Desktop.Localization;
 using Talrelix.Desktop.ViewModels;
 using FluentTheme = Avalonia.Themes.Fluent.FluentTheme;
@@ -23,11 +21,6 @@ namespace Talrelix.Desktop.Views;
 
 public sealed partial class SettingsWindow : Window
 {
-    public SettingsWindow()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildActionsPage(IServiceProvider serviceProvider)
     {
         var root = new Grid
@@ -141,7 +134,7 @@ public sealed partial class SettingsWindow : Window
 
         var examplesList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildExampleItem(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control?)RowTemplates.BuildAddableRow(serviceProvider))
         };
         examplesList.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Examples"));
         examplesPanel.Children.Add(examplesList);
@@ -219,13 +212,13 @@ public sealed partial class SettingsWindow : Window
         var suggestedFileName = sanitizeFileName(viewModel.GetDefaultExportFileName()) + ".json";
         var file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
-            Title = Loc.Get("Actions_ExportDialogTitle"),
+            Title = AppLocalizer.Get("Actions_ExportDialogTitle"),
             SuggestedFileName = suggestedFileName,
             DefaultExtension = "json",
             ShowOverwritePrompt = true,
             FileTypeChoices =
             [
-                new FilePickerFileType(Loc.Get("Actions_ExportFileTypeJson"))
+                new FilePickerFileType(AppLocalizer.Get("Actions_ExportFileTypeJson"))
                 {
                     Patterns = ["*.json"]
                 }
@@ -251,11 +244,11 @@ public sealed partial class SettingsWindow : Window
         var storageProvider = StorageProvider;
         var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
-            Title = Loc.Get("Actions_ImportDialogTitle"),
+            Title = AppLocalizer.Get("Actions_ImportDialogTitle"),
             AllowMultiple = false,
             FileTypeFilter =
             [
-                new FilePickerFileType(Loc.Get("Actions_ImportFileTypeJson"))
+                new FilePickerFileType(AppLocalizer.Get("Actions_ImportFileTypeJson"))
                 {
                     Patterns = ["*.json"]
                 }

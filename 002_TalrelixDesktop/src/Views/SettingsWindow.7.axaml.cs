@@ -92,8 +92,7 @@ namespace Talrelix.Desktop.Views
                     Width = 14.0,
                     Height = 14.0
                 };
-                checkIcon.Bind(TemplatedControl.ForegroundProperty,
-                    new DynamicResourceExtension("AccentTextBrush").ProvideValue(serviceProvider!));
+                BindResource(checkIcon, TemplatedControl.ForegroundProperty, "AccentTextBrush");
                 checkIcon.HorizontalAlignment = HorizontalAlignment.Center;
                 checkIcon.VerticalAlignment = VerticalAlignment.Center;
                 checkIcon.Data = Geometry.Parse("M9,16.17L4.83,12L3.41,13.41L9,19L21,7L19.59,5.59Z");

@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -11,10 +12,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Talrelix.Core.Localization;
-using Talrelix.Core.Logging;
-using Talrelix.Core.Migration;
 using Talrelix.Desktop.Localization;
-using Talrelix.Desktop.Updates;
 using Talrelix.Desktop.ViewModels;
 
 namespace Talrelix.Desktop.Views;
@@ -605,11 +603,6 @@ public sealed partial class SettingsWindow : Window
         button.Classes.Add(className);
         BindTo(button, Button.CommandProperty, commandPath);
         return button;
-    }
-
-    private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path)
-    {
-        target.Bind(property, new ReflectionBinding(path));
     }
 
     private static void BindResource(StyledElement target, AvaloniaProperty property, string key)

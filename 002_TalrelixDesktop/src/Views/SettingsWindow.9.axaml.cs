@@ -5,6 +5,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -20,9 +21,9 @@ public sealed partial class SettingsWindow : Window
 {
     private void OnShowFeedbackClick(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is AboutViewModel viewModel)
+        if ((sender as Control)?.DataContext is AboutSettingsViewModel viewModel)
         {
-            viewModel.ShowFeedback();
+            viewModel.ShowFeedbackCommand.Execute(null);
         }
     }
 
@@ -551,13 +552,44 @@ public sealed partial class SettingsWindow : Window
         }
     }
 
-    private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path)
+    private static Control BuildAboutLinkItem(IServiceProvider serviceProvider)
     {
-        target.Bind(property, new ReflectionBinding(path));
+        var linkButton = new HyperlinkButton { Classes = { "about-menu-row" } };
+        BindTo(linkButton, HyperlinkButton.NavigateUriProperty, "Uri");
+        var linkGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("24,*,18"),
+            ColumnSpacing = 12
+        };
+        linkButton.Content = linkGrid;
+        var linkIcon = new PathIcon
+        {
+            Width = 18,
+            Height = 18
+        };
+        BindTo(linkIcon, PathIcon.DataProperty, "IconPath");
+        BindResource(linkIcon, TemplatedControl.ForegroundProperty, "AccentTextBrush");
+        linkGrid.Children.Add(linkIcon);
+        var linkText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(linkText, 1);
+        BindTo(linkText, TextBlock.TextProperty, "Label");
+        linkGrid.Children.Add(linkText);
+        var linkExternalIcon = new PathIcon
+        {
+            Width = 14,
+            Height = 14,
+            Data = Geometry.Parse("M14,3H21V10H19V6.41L10.41,15L9,13.59L17.59,5H14V3Z")
+        };
+        Grid.SetColumn(linkExternalIcon, 2);
+        BindResource(linkExternalIcon, TemplatedControl.ForegroundProperty, "TextTertiaryBrush");
+        linkGrid.Children.Add(linkExternalIcon);
+        return linkButton;
     }
 
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
+    private static Control BuildFeedbackCategoryItem(IServiceProvider serviceProvider)
     {
-        target.Bind(property, target.GetResourceObservable(key));
+        var label = new TextBlock();
+        BindTo(label, TextBlock.TextProperty, "Label");
+        return label;
     }
 }

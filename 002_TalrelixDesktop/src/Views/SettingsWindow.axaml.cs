@@ -17,8 +17,10 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Talrelix.Core;
+using Path = Avalonia.Controls.Shapes.Path;
+using Talrelix.Core.Models;
 using Talrelix.Desktop.Localization;
+using Talrelix.Desktop.Services;
 using Talrelix.Desktop.ViewModels;
 
 namespace Talrelix.Desktop.Views;
@@ -30,12 +32,13 @@ public sealed partial class SettingsWindow : Window
     public SettingsWindow()
     {
         InitializeComponent();
+        AddHandler(KeyDownEvent, OnShortcutRecordingKeyDown, RoutingStrategies.Tunnel);
 
         Opened += (_, _) => SettingsInitialSectionNavigator.TryApply(this);
 
         void RefreshWindowIcon()
         {
-            Icon = AppIconProvider.CreateWindowIcon(ActualThemeVariant);
+            Icon = AppIconFactory.Create();
         }
 
         void UpdateMaximizedState()
@@ -329,7 +332,7 @@ public sealed partial class SettingsWindow : Window
             BorderThickness = new Thickness(0),
             Margin = new Thickness(12, 0, 12, 0),
             VerticalAlignment = VerticalAlignment.Top,
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSectionNavItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateNavigationCard())
         };
         Grid.SetRow(sectionList, 1);
         BindTo(sectionList, ItemsControl.ItemsSourceProperty, "Sections");
@@ -603,10 +606,10 @@ public sealed partial class SettingsWindow : Window
             Margin = new Thickness(36, 18, 38, 24),
             DataTemplates =
             {
-                new FuncDataTemplate<SettingsOverviewViewModel>((_, _) => CreateOverviewSection()),
-                new FuncDataTemplate<ActionsSettingsViewModel>((_, _) => CreateActionsSection()),
-                new FuncDataTemplate<LicenseSettingsViewModel>((_, _) => CreateLicenseSection()),
-                new FuncDataTemplate<AboutSettingsViewModel>((_, _) => CreateAboutSection())
+                new FuncDataTemplate<SettingsOverviewViewModel>((_, _) => BuildSettingsContent()),
+                new FuncDataTemplate<ActionsSettingsViewModel>((_, _) => BuildActionsPage(null!)),
+                new FuncDataTemplate<LicenseSettingsViewModel>((_, nameScope) => BuildLicensePage(nameScope)),
+                new FuncDataTemplate<AboutSettingsViewModel>((_, _) => BuildAboutPage(null!))
             }
         };
         BindTo(sectionHost, ContentControl.ContentProperty, "SelectedSection.Content");
@@ -735,9 +738,6 @@ public sealed partial class SettingsWindow : Window
     private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path) =>
         target.Bind(property, new ReflectionBinding(path));
 
-    private static void BindResource(Control control, AvaloniaProperty property, string key) =>
-        control.Bind(property, control.GetResourceObservable(key));
-
     private static Setter ResourceSetter(AvaloniaProperty property, string key) =>
         new(property, new DynamicResourceExtension(key));
 
@@ -756,11 +756,51 @@ public sealed partial class SettingsWindow : Window
 
     private void OnRecordShortcutClick(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is SettingsViewModel viewModel)
+        if (DataContext is SettingsWindowViewModel viewModel)
         {
-            viewModel.General.BeginShortcutRecording();
+            viewModel.Shortcut?.BeginRecording();
             SettingsWindowFocusCoordinator.RequestFocus(this);
         }
+    }
+
+    private async void OnShortcutRecordingKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (DataContext is not SettingsWindowViewModel { Shortcut: { IsRecording: true } shortcut })
+        {
+            return;
+        }
+
+        e.Handled = true;
+        if (e.Key == Key.Escape)
+        {
+            shortcut.CancelRecording();
+            return;
+        }
+
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
+            or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin)
+        {
+            return;
+        }
+
+        var key = e.Key switch
+        {
+            >= Key.A and <= Key.Z or >= Key.F1 and <= Key.F24 or Key.Space => e.Key.ToString(),
+            >= Key.D0 and <= Key.D9 => ((int)(e.Key - Key.D0)).ToString(),
+            _ => null
+        };
+        if (key is null)
+        {
+            shortcut.ReportUnsupportedKey();
+            return;
+        }
+
+        var modifiers = (e.KeyModifiers.HasFlag(KeyModifiers.Control) ? ShortcutModifiers.Control : ShortcutModifiers.None)
+            | (e.KeyModifiers.HasFlag(KeyModifiers.Alt) ? ShortcutModifiers.Alt : ShortcutModifiers.None)
+            | (e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? ShortcutModifiers.Shift : ShortcutModifiers.None)
+            | (e.KeyModifiers.HasFlag(KeyModifiers.Meta) ? ShortcutModifiers.Meta : ShortcutModifiers.None);
+
+        await shortcut.ApplyCapturedShortcutAsync(new KeyboardShortcut { Modifiers = modifiers, Key = key });
     }
 
     private void OnCloseWindowClick(object? sender, RoutedEventArgs e)

@@ -3,7 +3,8 @@
  * provider gets its own HttpClient, and the settings and secret stores come from the container.
  * Each provider is registered once as its concrete type and once more as IAiProvider. Both
  * IAiProvider registrations forward to the concrete singleton, so resolving all IAiProvider
- * services yields the same two instances used elsewhere.
+ * services yields the same two instances used elsewhere. The environment variable
+ * TALRELIX_OPENAI_BASE_URL, when set, replaces OpenAI's packaged base address.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Talrelix.Core.Abstractions;
@@ -15,6 +16,8 @@ namespace Talrelix.Providers.OpenAI.DependencyInjection;
 /// </summary>
 public static class ServiceCollectionExtensions
 {
+    private const string OpenAiBaseUrlVariable = "TALRELIX_OPENAI_BASE_URL";
+
     /// <summary>
     /// Adds AI provider implementations; providers also require an <see cref="ISecretStore"/> and <see cref="ISettingsStore"/>.
     /// </summary>
@@ -26,7 +29,10 @@ public static class ServiceCollectionExtensions
             new OpenAiProvider(
                 new HttpClient
                 {
-                    BaseAddress = new Uri("https://api.openai.com/v1/"),
+                    BaseAddress = new Uri(
+                        Environment.GetEnvironmentVariable(OpenAiBaseUrlVariable) is { Length: > 0 } baseUrl
+                            ? baseUrl.TrimEnd('/') + "/"
+                            : "https://api.openai.com/v1/"),
                     Timeout = TimeSpan.FromSeconds(60)
                 },
                 serviceProvider.GetRequiredService<ISettingsStore>(),

@@ -59,6 +59,7 @@ public static class ServiceCollectionExtensions
                 ApplicationMetadata.Version));
 
         // App access services.
+        services.AddSingleton<IAppAccessService, Access.AppAccessService>();
 
         return services;
     }

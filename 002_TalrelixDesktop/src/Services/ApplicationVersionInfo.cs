@@ -1,0 +1,3 @@
+namespace Talrelix.Desktop.Services;
+
+public sealed record ApplicationVersionInfo(string Version, string? BuildNumber);

@@ -1,0 +1,152 @@
+using Talrelix.Core.Abstractions;
+using Talrelix.Core.Localization;
+using Talrelix.Core.Models;
+using Talrelix.Desktop.ViewModels;
+using Talrelix.Infrastructure.Access;
+using Talrelix.Infrastructure.Persistence;
+using Talrelix.Stubs;
+
+namespace Talrelix.Desktop.Tests;
+
+public sealed class LicenseSettingsViewModelTests
+{
+    private readonly LicenseSecrets _secrets = new();
+
+    [Fact]
+    public async Task Unpaid_store_leaves_access_unchanged_and_shows_the_failure()
+    {
+        var viewModel = CreateViewModel(new AppStoreStandIn());
+        var granted = 0;
+        viewModel.AccessGranted += (_, _) => granted++;
+        await viewModel.InitializeAsync();
+
+        await viewModel.PurchaseStandardCommand.ExecuteAsync(null);
+
+        Assert.True(viewModel.HasErrorStatusMessage);
+        Assert.Equal(AppLocalizer.Get("License_PurchaseFailed"), viewModel.StatusMessage);
+        Assert.True(viewModel.IsTrialNotStarted);
+        Assert.True(viewModel.ShowPurchaseOptions);
+        Assert.Equal(0, granted);
+        Assert.False(viewModel.GrantDebugAccessCommand.CanExecute(null));
+        Assert.False(viewModel.IsDebugAccessAvailable);
+    }
+
+    [Fact]
+    public async Task AccessGranted_fires_once_when_the_trial_gives_access()
+    {
+        var viewModel = CreateViewModel(new AppStoreStandIn());
+        var granted = 0;
+        viewModel.AccessGranted += (_, _) => granted++;
+        await viewModel.InitializeAsync();
+        Assert.Equal(0, granted);
+
+        await viewModel.StartTrialCommand.ExecuteAsync(null);
+        await viewModel.InitializeAsync();
+        await viewModel.StartTrialCommand.ExecuteAsync(null);
+
+        Assert.Equal(1, granted);
+        Assert.False(viewModel.IsTrialNotStarted);
+        Assert.Equal(AppLocalizer.Get("License_TrialTitle"), viewModel.AccessTitle);
+        Assert.True(viewModel.HasErrorStatusMessage);
+    }
+
+    [Fact]
+    public async Task Paid_purchase_grants_access_and_hides_the_unlock_offers()
+    {
+        var viewModel = CreateViewModel(new AppStoreStandIn { IsPaid = true });
+        var granted = 0;
+        viewModel.AccessGranted += (_, _) => granted++;
+        await viewModel.InitializeAsync();
+
+        await viewModel.PurchaseSupporterCommand.ExecuteAsync(null);
+
+        Assert.Equal(1, granted);
+        Assert.True(viewModel.IsSupporter);
+        Assert.False(viewModel.ShowPermanentUnlockOptions);
+        Assert.False(viewModel.HasErrorStatusMessage);
+    }
+
+    private LicenseSettingsViewModel CreateViewModel(IAppPurchaseProvider store)
+    {
+        var access = new AppAccessService(
+            _secrets,
+            new StoreEntitlementCacheStore(_secrets),
+            new PurchaseEntitlementStore(_secrets),
+            store,
+            new OfflineCloud(),
+            new OfflineCommerce(),
+            new NoTrustedTime(),
+            TimeProvider.System,
+            isDirect: false);
+        return new LicenseSettingsViewModel(access, new OfflineCommerce(), new OfflineCloud(), new MemorySettings());
+    }
+
+    private sealed class LicenseSecrets : ISecretStore
+    {
+        private readonly Dictionary<string, string> _values = new(StringComparer.Ordinal);
+
+        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
+            Task.FromResult(_values.GetValueOrDefault(key));
+
+        public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
+        {
+            _values[key] = value;
+            return Task.CompletedTask;
+        }
+
+        public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
+        {
+            _values.Remove(key);
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class MemorySettings : ISettingsStore
+    {
+        private RewriteSettings _settings = new();
+
+        public event EventHandler<RewriteSettings>? SettingsChanged { add { } remove { } }
+
+        public Task<RewriteSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(_settings);
+
+        public Task SaveAsync(RewriteSettings settings, CancellationToken cancellationToken = default)
+        {
+            _settings = settings;
+            return Task.CompletedTask;
+        }
+
+        public Task<RewriteSettings> ResetAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(_settings = new RewriteSettings());
+    }
+
+    private sealed class NoTrustedTime : ITrustedTimeProvider
+    {
+        public Task<DateTimeOffset?> GetUtcNowAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult<DateTimeOffset?>(null);
+    }
+
+    private sealed class OfflineCloud : ITalrelixCloudService
+    {
+        public event EventHandler<TalrelixCloudQuotaStatus>? QuotaStatusChanged { add { } remove { } }
+
+        public Task<TalrelixCloudAccessStatus> GetAccessStatusAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixCloudSyncResult> SynchronizeEntitlementsAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixCloudQuotaStatus> GetStatusAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<AiResponse> RewriteAsync(AiRequest request, CancellationToken cancellationToken = default) => throw new HttpRequestException();
+    }
+
+    private sealed class OfflineCommerce : ITalrelixCommerceService
+    {
+        public Task<Guid> GetInstallationIdAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixAccountStatus> GetAccountAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixSignInChallenge> BeginSignInAsync(string email, string locale, CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixSignInStatus> GetSignInStatusAsync(Guid challengeId, CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task SignOutAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<IReadOnlyList<TalrelixCommerceProduct>> GetCommerceProductsAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixLicenseLease?> GetLicenseLeaseAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixTrialActivation> StartCommerceTrialAsync(CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixCheckoutSession> StartCheckoutAsync(string productId, string locale, CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<TalrelixCheckoutStatus> GetCheckoutStatusAsync(Guid attemptId, CancellationToken cancellationToken = default) => throw new HttpRequestException();
+        public Task<Uri?> CreateBillingPortalAsync(string locale, CancellationToken cancellationToken = default) => throw new HttpRequestException();
+    }
+}
