@@ -90,6 +90,7 @@ public sealed partial class TranslationTableTests
     private static IEnumerable<string> SourceFiles(string pattern) =>
         Directory.EnumerateDirectories(Root, "00*")
             .Select(part => Path.Combine(part, "src"))
+            .Append(Path.Combine(Root, "stubs"))
             .Where(Directory.Exists)
             .SelectMany(source => Directory.EnumerateFiles(source, pattern, SearchOption.AllDirectories));
 
