@@ -5,7 +5,6 @@ using Talrelix.Desktop;
 using Talrelix.Desktop.Services;
 using Talrelix.Desktop.ViewModels;
 using Talrelix.Desktop.Views;
-using Talrelix.Infrastructure.Access;
 using Talrelix.Infrastructure.DependencyInjection;
 using Talrelix.Providers.Cloud;
 using Talrelix.Providers.OpenAI.DependencyInjection;
@@ -28,8 +27,16 @@ internal static class Program
     {
         var services = new ServiceCollection();
         services.AddTalrelix(new FileSecretStore(), GetCloudBaseUri());
-        using var provider = services.BuildServiceProvider();
-        return TalrelixAppHost.Run(args, provider);
+        var provider = services.BuildServiceProvider();
+        try
+        {
+            return TalrelixAppHost.Run(args, provider);
+        }
+        finally
+        {
+            // GardaNo's client can only be disposed asynchronously; off the UI thread, whose dispatcher has stopped.
+            Task.Run(() => provider.DisposeAsync().AsTask()).GetAwaiter().GetResult();
+        }
     }
 
     /// <summary>
@@ -53,7 +60,6 @@ internal static class Program
         services.AddSingleton<IAppUpdateClient>(_ => new HttpAppUpdateClient(new HttpClient { BaseAddress = cloudBaseUri }));
 
         services.AddSingleton(TimeProvider.System);
-        services.AddSingleton<IAppAccessService, AppAccessService>();
         services.AddSingleton<ApplicationViewModel>();
         services.AddSingleton<IWindowManager, WindowManager>();
         services.AddSingleton<AppUpdateCoordinator>();

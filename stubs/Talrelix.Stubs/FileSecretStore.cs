@@ -20,7 +20,7 @@ public sealed class FileSecretStore : ISecretStore, IDisposable
     public FileSecretStore(string? filePath = null)
     {
         _filePath = filePath ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "Talrelix",
             "keychain.json");
     }

@@ -9,6 +9,6 @@ namespace Talrelix.Infrastructure.Persistence;
 public sealed class AppPaths : IAppPaths
 {
     public string SettingsDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Talrelix");
 }
