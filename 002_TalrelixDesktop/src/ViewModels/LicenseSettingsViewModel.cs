@@ -191,6 +191,7 @@ public sealed partial class LicenseSettingsViewModel : ViewModelBase
     public bool ShowCloudSubscriptionButton => _accessService.CanPurchase && !IsTrialNotStarted && !IsPaidCloudSubscription;
     public bool UsesAppleIntelligence => _providerId == AiProviderIds.AppleIntelligence;
     public bool ShowCloudInactiveNotice => HasCloudAccess && _providerId != AiProviderIds.TalrelixCloud;
+    public bool ShowCloudUsage => HasCloudAccess && _providerId == AiProviderIds.TalrelixCloud;
     public string CloudInactiveDescription => AppLocalizer.Get("License_CloudInactiveDescription");
     public int CloudUsagePercent => Math.Clamp(_quota?.UsagePercent ?? 0, 0, 100);
     public string CloudUsageDescription => _quota is null

@@ -427,13 +427,13 @@ public sealed partial class SettingsWindow : Window
     private static Border CreateCloudUsageCard(INameScope nameScope)
     {
         var cloudUsageText = CreateCardHeading();
-        BindTo(cloudUsageText, TextBlock.TextProperty, "CloudUsageCompactDescription");
+        BindTo(cloudUsageText, TextBlock.TextProperty, "CloudUsageDescription");
 
         var cloudUsageBar = CreateUsageProgressBar("IsCloudUsageWarning", "IsCloudUsageCritical", "CloudUsagePercent");
         Register(nameScope, "SidebarCloudUsageProgressBar", cloudUsageBar);
 
         var topUpUsageText = CreateCardHeading();
-        BindTo(topUpUsageText, TextBlock.TextProperty, "TopUpUsageCompactDescription");
+        BindTo(topUpUsageText, TextBlock.TextProperty, "TopUpUsageDescription");
 
         var topUpUsageBar = CreateUsageProgressBar("IsTopUpUsageWarning", "IsTopUpUsageCritical", "TopUpUsagePercent");
         Register(nameScope, "SidebarTopUpUsageProgressBar", topUpUsageBar);
