@@ -26,7 +26,7 @@ public sealed class GardaNoClientTests : IDisposable
     [Fact]
     public async Task CrashReportSentWhileServerIsDownSurvivesARestartAndIsDeliveredByRetryPending()
     {
-        var port = TestHub.FreePort();
+        var port = LocalHttpServer.FreePort();
         var baseUrl = new Uri($"http://127.0.0.1:{port}/");
         await using (var first = CreateClient(baseUrl))
         {
@@ -34,13 +34,13 @@ public sealed class GardaNoClientTests : IDisposable
             Assert.Equal((false, true), (queued.Sent, queued.Queued));
         }
 
-        using var hub = new TestHub(port);
+        using var hub = new LocalHttpServer(_ => (202, "{}"), port);
         await using var second = CreateClient(baseUrl);
         await second.RetryPendingAsync(Ct);
 
         var request = Assert.Single(hub.Requests);
         Assert.Equal("/v1/apps/rewrite/crashes", request.Path);
-        Assert.Equal("test-key", request.ApiKey);
+        Assert.Equal("test-key", request.Headers["X-GardaNo-Api-Key"]);
         using var body = JsonDocument.Parse(request.Body);
         Assert.Equal("System.InvalidOperationException", body.RootElement.GetProperty("exceptionType").GetString());
         Assert.Empty(await second.Core.PendingStore.ReadAllAsync(Ct));
@@ -49,8 +49,8 @@ public sealed class GardaNoClientTests : IDisposable
     [Fact]
     public async Task FeedbackResultCarriesTheServerIdAndTime()
     {
-        using var hub = new TestHub { Respond = _ => (200, """{"id":"fb-42","createdAtUtc":"2030-01-02T03:04:05Z"}""") };
-        await using var client = CreateClient(hub.BaseUrl);
+        using var hub = new LocalHttpServer(_ => (200, """{"id":"fb-42","createdAtUtc":"2030-01-02T03:04:05Z"}"""));
+        await using var client = CreateClient(hub.BaseAddress);
 
         var result = await client.Feedback.SendFeedbackAsync(GardaNoFeedbackType.Bug, " Title ", "Message", null, cancellationToken: Ct);
 
@@ -67,8 +67,8 @@ public sealed class GardaNoClientTests : IDisposable
     [Fact]
     public async Task SessionEventsAndLogsCarryTheSessionIdAndEventName()
     {
-        using var hub = new TestHub();
-        await using var client = CreateClient(hub.BaseUrl);
+        using var hub = new LocalHttpServer(_ => (202, "{}"));
+        await using var client = CreateClient(hub.BaseAddress);
 
         Assert.True((await client.Telemetry.StartSessionAsync("session-1", cancellationToken: Ct)).Sent);
         Assert.True((await client.Logs.LogAsync(GardaNoLogLevel.Warning, "disk almost full", Ct)).Sent);
@@ -84,13 +84,10 @@ public sealed class GardaNoClientTests : IDisposable
     [Fact]
     public async Task UploadAndServerTimeReadTheServerAnswers()
     {
-        using var hub = new TestHub
-        {
-            Respond = path => path.EndsWith("/uploads", StringComparison.Ordinal)
-                ? (200, """{"id":"up-7","fileName":"log.txt","uploadedAtUtc":"2030-01-02T03:04:05Z"}""")
-                : (200, """{"utcNow":"2031-05-06T07:08:09Z"}"""),
-        };
-        await using var client = CreateClient(hub.BaseUrl);
+        using var hub = new LocalHttpServer(request => request.Path.EndsWith("/uploads", StringComparison.Ordinal)
+            ? (200, """{"id":"up-7","fileName":"log.txt","uploadedAtUtc":"2030-01-02T03:04:05Z"}""")
+            : (200, """{"utcNow":"2031-05-06T07:08:09Z"}"""));
+        await using var client = CreateClient(hub.BaseAddress);
 
         var upload = await client.Uploads.UploadBytesAsync("log.txt", "Text/Plain; charset=utf-8", "line"u8.ToArray(), cancellationToken: Ct);
         var time = await client.GetUtcNowAsync(Ct);
@@ -110,8 +107,8 @@ public sealed class GardaNoClientTests : IDisposable
     [InlineData("upload-bad-media-type")]
     public async Task InvalidSurveyOrUploadIsRefusedWithoutARequest(string input)
     {
-        using var hub = new TestHub();
-        await using var client = CreateClient(hub.BaseUrl);
+        using var hub = new LocalHttpServer(_ => (202, "{}"));
+        await using var client = CreateClient(hub.BaseAddress);
         GardaNoSurveyOption[] options = [new("yes", "Yes"), new("no", "No")];
 
         (bool Sent, bool Queued, string? Error) result = input switch
@@ -137,8 +134,8 @@ public sealed class GardaNoClientTests : IDisposable
     [Fact]
     public async Task NonSuccessAnswerKeepsTheItemQueuedWithBackOff()
     {
-        using var hub = new TestHub { Respond = _ => (503, "{}") };
-        await using var client = CreateClient(hub.BaseUrl);
+        using var hub = new LocalHttpServer(_ => (503, "{}"));
+        await using var client = CreateClient(hub.BaseAddress);
 
         var result = await client.Like.SendAsync(true, Ct);
         await client.Processor.RetryPendingAsync(cancellationToken: Ct);

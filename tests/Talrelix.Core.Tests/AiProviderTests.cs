@@ -14,8 +14,8 @@ public sealed class AiProviderTests
     public async Task OpenAiSendsTheRequestAndReturnsTheText()
     {
         using var server = new LocalHttpServer(_ => (200, ResponseWithText));
-        var settings = new TestSettingsStore(new AiProviderSettings { ProviderId = "openai", Model = "gpt-5-mini", SecretReference = "openai-key" });
-        var secrets = new TestSecretStore { ["openai-key"] = "sk-test" };
+        var settings = new MemorySettingsStore(new RewriteSettings { AiProvider = new AiProviderSettings { ProviderId = "openai", Model = "gpt-5-mini", SecretReference = "openai-key" } });
+        var secrets = new MemorySecretStore { ["openai-key"] = "sk-test" };
         using var provider = new OpenAiProvider(new HttpClient { BaseAddress = server.BaseAddress }, settings, secrets);
 
         var response = await provider.ProcessAsync(new AiRequest("helo", "Fix the spelling"), CancellationToken.None);
@@ -36,8 +36,8 @@ public sealed class AiProviderTests
         using var server = new LocalHttpServer(request => request.Body.Contains("bad")
             ? (401, """{"error":{"message":"Incorrect API key"}}""")
             : (500, "{}"));
-        var settings = new TestSettingsStore(new AiProviderSettings { ProviderId = "openai", Model = "gpt-4o", SecretReference = "k" });
-        using var provider = new OpenAiProvider(new HttpClient { BaseAddress = server.BaseAddress }, settings, new TestSecretStore { ["k"] = "key" });
+        var settings = new MemorySettingsStore(new RewriteSettings { AiProvider = new AiProviderSettings { ProviderId = "openai", Model = "gpt-4o", SecretReference = "k" } });
+        using var provider = new OpenAiProvider(new HttpClient { BaseAddress = server.BaseAddress }, settings, new MemorySecretStore { ["k"] = "key" });
 
         var rejected = await Assert.ThrowsAsync<InvalidOperationException>(() => provider.ProcessAsync(new AiRequest("bad", "p"), CancellationToken.None));
         var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => provider.ProcessAsync(new AiRequest("text", "p"), CancellationToken.None));
@@ -50,8 +50,8 @@ public sealed class AiProviderTests
     public async Task OpenAiWithoutAStoredKeyIsNotCalled()
     {
         using var server = new LocalHttpServer(_ => (200, ResponseWithText));
-        var settings = new TestSettingsStore(new AiProviderSettings { ProviderId = "openai", Model = "gpt-4o", SecretReference = "k" });
-        using var provider = new OpenAiProvider(new HttpClient { BaseAddress = server.BaseAddress }, settings, new TestSecretStore());
+        var settings = new MemorySettingsStore(new RewriteSettings { AiProvider = new AiProviderSettings { ProviderId = "openai", Model = "gpt-4o", SecretReference = "k" } });
+        using var provider = new OpenAiProvider(new HttpClient { BaseAddress = server.BaseAddress }, settings, new MemorySecretStore());
 
         var exception = await Assert.ThrowsAsync<InvalidOperationException>(() => provider.ProcessAsync(new AiRequest("x", "p"), CancellationToken.None));
 
@@ -66,7 +66,7 @@ public sealed class AiProviderTests
     public async Task LmStudioDetectsTheModel(string models, string? errorKey)
     {
         using var server = new LocalHttpServer(request => request.Path.EndsWith("/models") ? (200, models) : (200, """{"output_text":"done"}"""));
-        var settings = new TestSettingsStore(new AiProviderSettings { ProviderId = "lm-studio", Endpoint = server.BaseAddress });
+        var settings = new MemorySettingsStore(new RewriteSettings { AiProvider = new AiProviderSettings { ProviderId = "lm-studio", Endpoint = server.BaseAddress } });
         using var provider = new LmStudioProvider(new HttpClient(), settings);
 
         if (errorKey is null)
@@ -81,36 +81,6 @@ public sealed class AiProviderTests
         {
             var exception = await Assert.ThrowsAsync<InvalidOperationException>(() => provider.ProcessAsync(new AiRequest("x", "p"), CancellationToken.None));
             Assert.Equal(AppLocalizer.Get(errorKey), exception.Message);
-        }
-    }
-
-    private sealed class TestSettingsStore(AiProviderSettings provider) : ISettingsStore
-    {
-        public event EventHandler<RewriteSettings>? SettingsChanged { add { } remove { } }
-
-        public Task<RewriteSettings> LoadAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult(new RewriteSettings { AiProvider = provider });
-
-        public Task SaveAsync(RewriteSettings settings, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task<RewriteSettings> ResetAsync(CancellationToken cancellationToken = default) => LoadAsync(cancellationToken);
-    }
-
-    private sealed class TestSecretStore : Dictionary<string, string>, ISecretStore
-    {
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
-            Task.FromResult(TryGetValue(key, out var value) ? value : null);
-
-        public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
-        {
-            this[key] = value;
-            return Task.CompletedTask;
-        }
-
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
-        {
-            Remove(key);
-            return Task.CompletedTask;
         }
     }
 }

@@ -1,12 +1,8 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Logging;
 using Talrelix.Core.Abstractions;
 using Talrelix.Core.Exceptions;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;
 using Talrelix.Providers.Cloud;
-using Talrelix.StandInServer;
 
 namespace Talrelix.Core.Tests;
 
@@ -19,9 +15,9 @@ public sealed class TalrelixCloudServiceTests
     [Fact]
     public async Task CloudRewriteWithoutAccessIsRefusedWithTheLocalizedMessage()
     {
-        await using var server = await StandIn.StartAsync();
+        await using var server = await CloudStandIn.StartAsync();
         var proofs = new AppleProofProvider();
-        using var service = new TalrelixCloudService(server.Client(), new SecretStore(), proofs);
+        using var service = new TalrelixCloudService(server.Client(), new MemorySecretStore(), proofs);
         var provider = new TalrelixCloudProvider(service);
 
         var exception = await Assert.ThrowsAsync<TalrelixCloudAccessException>(
@@ -35,8 +31,8 @@ public sealed class TalrelixCloudServiceTests
     [Fact]
     public async Task QuotaStatusOfAnInstallationWithoutAccessIsPublished()
     {
-        await using var server = await StandIn.StartAsync();
-        using var service = new TalrelixCloudService(server.Client(), new SecretStore(), new AppleProofProvider());
+        await using var server = await CloudStandIn.StartAsync();
+        using var service = new TalrelixCloudService(server.Client(), new MemorySecretStore(), new AppleProofProvider());
         TalrelixCloudQuotaStatus? published = null;
         service.QuotaStatusChanged += (_, status) => published = status;
 
@@ -50,8 +46,8 @@ public sealed class TalrelixCloudServiceTests
     [Fact]
     public async Task CheckoutNeedsAnAccountAndStaysUnpaid()
     {
-        await using var server = await StandIn.StartAsync();
-        using var service = new TalrelixCloudService(server.Client(), new SecretStore(), new AppleProofProvider());
+        await using var server = await CloudStandIn.StartAsync();
+        using var service = new TalrelixCloudService(server.Client(), new MemorySecretStore(), new AppleProofProvider());
         var refused = await Assert.ThrowsAsync<TalrelixCloudAccessException>(
             () => service.StartCheckoutAsync(AppPurchaseCatalog.StandardUnlockProductId, "en"));
         Assert.Equal(AppLocalizer.Get("Commerce_AccountRequired"), refused.Message);
@@ -71,7 +67,7 @@ public sealed class TalrelixCloudServiceTests
         using var server = new LocalHttpServer(request => request.Path == "/api/v1/installations/"
             ? (200, Registration)
             : (200, "[]"));
-        var secrets = new SecretStore();
+        var secrets = new MemorySecretStore();
         using var service = new TalrelixCloudService(new HttpClient { BaseAddress = server.BaseAddress }, secrets, new AppleProofProvider());
 
         await service.GetCommerceProductsAsync();
@@ -92,7 +88,7 @@ public sealed class TalrelixCloudServiceTests
         using var server = new LocalHttpServer(request => request.Path == "/api/v1/installations/"
             ? (200, Registration)
             : request.Authorization == "Bearer fresh" && !alwaysUnauthorized ? (200, "[]") : (401, "{}"));
-        var secrets = new SecretStore { [IdKey] = Guid.NewGuid().ToString(), [TokenKey] = "stale" };
+        var secrets = new MemorySecretStore { [IdKey] = Guid.NewGuid().ToString(), [TokenKey] = "stale" };
         using var service = new TalrelixCloudService(new HttpClient { BaseAddress = server.BaseAddress }, secrets, new AppleProofProvider());
 
         if (alwaysUnauthorized)
@@ -120,7 +116,7 @@ public sealed class TalrelixCloudServiceTests
     public async Task ErrorCodesMapToLocalizedMessages(string body, string code, string messageKey)
     {
         using var server = new LocalHttpServer(request => request.Path == "/api/v1/installations/" ? (200, Registration) : (502, body));
-        using var service = new TalrelixCloudService(new HttpClient { BaseAddress = server.BaseAddress }, new SecretStore(), new AppleProofProvider());
+        using var service = new TalrelixCloudService(new HttpClient { BaseAddress = server.BaseAddress }, new MemorySecretStore(), new AppleProofProvider());
 
         var exception = await Assert.ThrowsAsync<TalrelixCloudAccessException>(() => service.StartCommerceTrialAsync());
 
@@ -143,25 +139,6 @@ public sealed class TalrelixCloudServiceTests
         Assert.Fail("The sign-in challenge never completed.");
     }
 
-    /// <summary>The stand-in server's Talrelix Cloud routes, hosted in the test on a free 127.0.0.1 port.</summary>
-    private sealed class StandIn(WebApplication app) : IAsyncDisposable
-    {
-        public static async Task<StandIn> StartAsync()
-        {
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            var app = builder.Build();
-            app.MapTalrelixCloud();
-            await app.StartAsync();
-            return new StandIn(app);
-        }
-
-        public HttpClient Client() => new() { BaseAddress = new Uri(app.Urls.First() + "/") };
-
-        public ValueTask DisposeAsync() => app.DisposeAsync();
-    }
-
     private sealed class AppleProofProvider : ICloudStoreProofProvider
     {
         public int CompletedClaims { get; private set; }
@@ -174,24 +151,6 @@ public sealed class TalrelixCloudServiceTests
         public Task CompletePendingTopUpsAsync(CancellationToken cancellationToken = default)
         {
             CompletedClaims++;
-            return Task.CompletedTask;
-        }
-    }
-
-    private sealed class SecretStore : Dictionary<string, string>, ISecretStore
-    {
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
-            Task.FromResult(TryGetValue(key, out var value) ? value : null);
-
-        public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
-        {
-            this[key] = value;
-            return Task.CompletedTask;
-        }
-
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
-        {
-            Remove(key);
             return Task.CompletedTask;
         }
     }

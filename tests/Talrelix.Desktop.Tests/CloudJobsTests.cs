@@ -1,16 +1,12 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Talrelix.Core.Abstractions;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;
 using Talrelix.Desktop.Services;
 using Talrelix.Desktop.ViewModels;
 using Talrelix.Providers.Cloud;
-using Talrelix.StandInServer;
 
 namespace Talrelix.Desktop.Tests;
 
@@ -24,7 +20,7 @@ public sealed class CloudJobsTests
         using var application = new ApplicationViewModel(
             DesktopHarness.Unavailable<IWindowManager>(),
             DesktopHarness.Unavailable<IGlobalHotKeyCoordinator>(),
-            new SettingsDouble(AiProviderIds.TalrelixCloud),
+            new MemorySettingsStore(new RewriteSettings { AiProvider = new AiProviderSettings { ProviderId = AiProviderIds.TalrelixCloud } }),
             cloud,
             TimeProvider.System);
 
@@ -43,8 +39,8 @@ public sealed class CloudJobsTests
     public async Task Licence_page_sign_in_reaches_the_signed_in_account()
     {
         await using var server = await CloudStandIn.StartAsync();
-        using var cloud = new TalrelixCloudService(server.Client(), new SecretStoreDouble(), DesktopHarness.Unavailable<ICloudStoreProofProvider>());
-        var licence = new LicenseSettingsViewModel(new DirectAccessDouble(), cloud, cloud, new SettingsDouble(AiProviderIds.OpenAi));
+        using var cloud = new TalrelixCloudService(server.Client(), new MemorySecretStore(), DesktopHarness.Unavailable<ICloudStoreProofProvider>());
+        var licence = new LicenseSettingsViewModel(new DirectAccessDouble(), cloud, cloud, new MemorySettingsStore(new RewriteSettings { AiProvider = new AiProviderSettings { ProviderId = AiProviderIds.OpenAi } }));
         await licence.InitializeAsync();
         Assert.True(licence.ShowAccountSignIn);
 
@@ -74,25 +70,6 @@ public sealed class CloudJobsTests
         await TalrelixCloudSynchronization.SynchronizeSafelyAsync(services, status);
 
         Assert.Equal(expectedCalls, cloud.Synchronizations);
-    }
-
-    /// <summary>The stand-in server's Talrelix Cloud routes, hosted in the test on a free 127.0.0.1 port.</summary>
-    private sealed class CloudStandIn(WebApplication app) : IAsyncDisposable
-    {
-        public static async Task<CloudStandIn> StartAsync()
-        {
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            var app = builder.Build();
-            app.MapTalrelixCloud();
-            await app.StartAsync();
-            return new CloudStandIn(app);
-        }
-
-        public HttpClient Client() => new() { BaseAddress = new Uri(app.Urls.First() + "/") };
-
-        public ValueTask DisposeAsync() => app.DisposeAsync();
     }
 
     private sealed class CloudDouble : ITalrelixCloudService
@@ -140,41 +117,5 @@ public sealed class CloudJobsTests
         public Task<AppPurchaseResult> StartTrialAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<AppPurchaseResult> RestorePurchasesAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task OpenSubscriptionManagementAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
-
-    private sealed class SettingsDouble(string providerId) : ISettingsStore
-    {
-        private RewriteSettings _settings = new() { AiProvider = new AiProviderSettings { ProviderId = providerId } };
-
-        public event EventHandler<RewriteSettings>? SettingsChanged;
-
-        public Task<RewriteSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(_settings);
-
-        public Task SaveAsync(RewriteSettings settings, CancellationToken cancellationToken = default)
-        {
-            _settings = settings;
-            SettingsChanged?.Invoke(this, settings);
-            return Task.CompletedTask;
-        }
-
-        public Task<RewriteSettings> ResetAsync(CancellationToken cancellationToken = default) => LoadAsync(cancellationToken);
-    }
-
-    private sealed class SecretStoreDouble : Dictionary<string, string>, ISecretStore
-    {
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
-            Task.FromResult(TryGetValue(key, out var value) ? value : null);
-
-        public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
-        {
-            this[key] = value;
-            return Task.CompletedTask;
-        }
-
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
-        {
-            Remove(key);
-            return Task.CompletedTask;
-        }
     }
 }

@@ -10,7 +10,7 @@ namespace Talrelix.Desktop.Tests;
 
 public sealed class LicenseSettingsViewModelTests
 {
-    private readonly LicenseSecrets _secrets = new();
+    private readonly MemorySecretStore _secrets = new();
 
     [Fact]
     public async Task Unpaid_store_leaves_access_unchanged_and_shows_the_failure()
@@ -78,45 +78,7 @@ public sealed class LicenseSettingsViewModelTests
             new NoTrustedTime(),
             TimeProvider.System,
             isDirect: false);
-        return new LicenseSettingsViewModel(access, new OfflineCommerce(), new OfflineCloud(), new MemorySettings());
-    }
-
-    private sealed class LicenseSecrets : ISecretStore
-    {
-        private readonly Dictionary<string, string> _values = new(StringComparer.Ordinal);
-
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
-            Task.FromResult(_values.GetValueOrDefault(key));
-
-        public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
-        {
-            _values[key] = value;
-            return Task.CompletedTask;
-        }
-
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
-        {
-            _values.Remove(key);
-            return Task.CompletedTask;
-        }
-    }
-
-    private sealed class MemorySettings : ISettingsStore
-    {
-        private RewriteSettings _settings = new();
-
-        public event EventHandler<RewriteSettings>? SettingsChanged { add { } remove { } }
-
-        public Task<RewriteSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(_settings);
-
-        public Task SaveAsync(RewriteSettings settings, CancellationToken cancellationToken = default)
-        {
-            _settings = settings;
-            return Task.CompletedTask;
-        }
-
-        public Task<RewriteSettings> ResetAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult(_settings = new RewriteSettings());
+        return new LicenseSettingsViewModel(access, new OfflineCommerce(), new OfflineCloud(), new MemorySettingsStore());
     }
 
     private sealed class NoTrustedTime : ITrustedTimeProvider

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -368,23 +365,22 @@ internal sealed class DiagnosticsDouble : IAppDiagnosticsService
 /// <summary>An OpenAI-compatible server on 127.0.0.1 answering queued responses and recording request bodies.</summary>
 internal sealed class LocalAiServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
     private readonly Queue<(int Status, string Body)> _responses = new();
+    private readonly LocalHttpServer _server;
 
     public LocalAiServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(BaseAddress.ToString());
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _server = new LocalHttpServer(_ =>
+        {
+            lock (_responses)
+            {
+                return _responses.Count > 0 ? _responses.Dequeue() : (404, """{"error":{"message":"No answer queued."}}""");
+            }
+        });
     }
 
-    public Uri BaseAddress { get; }
-    public List<string> Bodies { get; } = [];
+    public Uri BaseAddress => _server.BaseAddress;
+    public List<string> Bodies => _server.Requests.Select(request => request.Body).ToList();
 
     public void Respond(int status, string body)
     {
@@ -394,36 +390,5 @@ internal sealed class LocalAiServer : IDisposable
         }
     }
 
-    public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception)
-            {
-                return;
-            }
-
-            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-            var body = await reader.ReadToEndAsync();
-            (int Status, string Body) response;
-            lock (_responses)
-            {
-                Bodies.Add(body);
-                response = _responses.Count > 0 ? _responses.Dequeue() : (404, """{"error":{"message":"No answer queued."}}""");
-            }
-
-            var bytes = Encoding.UTF8.GetBytes(response.Body);
-            context.Response.StatusCode = response.Status;
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
-    }
+    public void Dispose() => _server.Dispose();
 }

@@ -61,21 +61,21 @@ public sealed class AppAccessServiceTests
     {
         var service = CreateService(new AppStoreStandIn());
         await service.StartTrialAsync();
-        var stored = _secrets.Values[AppAccessService.TrialStateKey];
+        var stored = _secrets[AppAccessService.TrialStateKey];
         switch (tampering)
         {
             case "resigned":
                 var earlier = Convert.ToBase64String("{\"startedAtUtc\":\"2099-01-01T00:00:00+00:00\",\"lastObservedAtUtc\":\"2099-01-01T00:00:00+00:00\"}"u8);
-                _secrets.Values[AppAccessService.TrialStateKey] = $"{earlier}.{stored.Split('.')[1]}";
+                _secrets[AppAccessService.TrialStateKey] = $"{earlier}.{stored.Split('.')[1]}";
                 break;
             case "garbage":
-                _secrets.Values[AppAccessService.TrialStateKey] = "not a trial";
+                _secrets[AppAccessService.TrialStateKey] = "not a trial";
                 break;
             case "state-deleted":
-                _secrets.Values.Remove(AppAccessService.TrialStateKey);
+                _secrets.Remove(AppAccessService.TrialStateKey);
                 break;
             default:
-                _secrets.Values.Remove(AppAccessService.TrialIntegrityKey);
+                _secrets.Remove(AppAccessService.TrialIntegrityKey);
                 break;
         }
 

@@ -1,7 +1,6 @@
 using GardaNo.SDK.DotNet;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;
-using Talrelix.Core.Tests;
 using Talrelix.Infrastructure.Diagnostics;
 
 namespace Talrelix.Infrastructure.Tests;

@@ -65,7 +65,7 @@ public sealed class SettingsStoreTests : IDisposable
 
         await new DebugLocalAppResetService(paths, secrets).ResetLocalDataAsync();
 
-        Assert.Equal(["unrelated/key"], inner.Values.Keys);
+        Assert.Equal(["unrelated/key"], inner.Keys);
         Assert.Null(await secrets.GetAsync(DebugLocalAppResetService.SecretKeys[0]));
         Assert.False(Directory.Exists(paths.SettingsDirectory));
         await Assert.ThrowsAsync<InvalidOperationException>(() => secrets.SetAsync("openai/api-key", "again"));

@@ -17,26 +17,6 @@ internal sealed class TemporaryAppPaths : IAppPaths, IDisposable
     }
 }
 
-internal sealed class MemorySecretStore : ISecretStore
-{
-    public Dictionary<string, string> Values { get; } = new(StringComparer.Ordinal);
-
-    public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) =>
-        Task.FromResult(Values.GetValueOrDefault(key));
-
-    public Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
-    {
-        Values[key] = value;
-        return Task.CompletedTask;
-    }
-
-    public Task DeleteAsync(string key, CancellationToken cancellationToken = default)
-    {
-        Values.Remove(key);
-        return Task.CompletedTask;
-    }
-}
-
 internal sealed class ManualTimeProvider(DateTimeOffset utcNow) : TimeProvider
 {
     public DateTimeOffset UtcNow { get; set; } = utcNow;

@@ -1,8 +1,9 @@
+using System.Collections.Specialized;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-namespace Talrelix.Core.Tests;
+namespace Talrelix.Tests;
 
 /// <summary>A listener on 127.0.0.1 that records each request and answers with the given handler.</summary>
 internal sealed class LocalHttpServer : IDisposable
@@ -10,14 +11,10 @@ internal sealed class LocalHttpServer : IDisposable
     private readonly HttpListener listener = new();
     private readonly Func<RecordedRequest, (int Status, string Body)> handler;
 
-    public LocalHttpServer(Func<RecordedRequest, (int Status, string Body)> handler)
+    public LocalHttpServer(Func<RecordedRequest, (int Status, string Body)> handler, int port = 0)
     {
         this.handler = handler;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseAddress = new Uri($"http://127.0.0.1:{port}/");
+        BaseAddress = new Uri($"http://127.0.0.1:{(port == 0 ? FreePort() : port)}/");
         listener.Prefixes.Add(BaseAddress.ToString());
         listener.Start();
         _ = Task.Run(ServeAsync);
@@ -26,6 +23,15 @@ internal sealed class LocalHttpServer : IDisposable
     public Uri BaseAddress { get; }
 
     public List<RecordedRequest> Requests { get; } = [];
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     private async Task ServeAsync()
     {
@@ -45,7 +51,7 @@ internal sealed class LocalHttpServer : IDisposable
             var request = new RecordedRequest(
                 context.Request.HttpMethod,
                 context.Request.Url!.AbsolutePath,
-                context.Request.Headers["Authorization"],
+                context.Request.Headers,
                 await reader.ReadToEndAsync());
             lock (Requests)
             {
@@ -64,4 +70,7 @@ internal sealed class LocalHttpServer : IDisposable
     public void Dispose() => listener.Close();
 }
 
-internal sealed record RecordedRequest(string Method, string Path, string? Authorization, string Body);
+internal sealed record RecordedRequest(string Method, string Path, NameValueCollection Headers, string Body)
+{
+    public string? Authorization => Headers["Authorization"];
+}
