@@ -24,7 +24,10 @@ internal static class GardaNoConfiguration
 
         ApplyEndpoint(options, ResolvePackagedEndpoint(GetBuildEnvironment()));
         if (Uri.TryCreate(Environment.GetEnvironmentVariable("TALRELIX_GARDANO_URL"), UriKind.Absolute, out var overrideUrl))
+        {
             options.BaseUrl = overrideUrl;
+        }
+
         options.Settings.AppVersion = NormalizeOptional(appVersion) ?? ApplicationMetadata.Version;
         options.Settings.BuildNumber = NormalizeOptional(buildNumber);
         options.Settings.NetworkTimeout = TimeSpan.FromSeconds(10);
