@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Talrelix.Core.Abstractions;
 using Talrelix.Core.Models;
 using Talrelix.Desktop;
@@ -94,6 +95,11 @@ internal static class Program
         services.AddSingleton<ISelfUpdateService, StandInSelfUpdateService>();
         services.AddSingleton<ITextSelectionService, StandInTextSelectionService>();
         services.AddSingleton<IGlobalHotKeyService, StandInGlobalHotKeyService>();
+        if (new AppUpdatePlatformProvider().GetCurrentPlatform() is null)
+        {
+            services.Replace(ServiceDescriptor.Singleton<IAppUpdatePlatformProvider, StandInAppUpdatePlatformProvider>());
+        }
+
         return services;
     }
 

@@ -30,14 +30,16 @@ internal static class TalrelixCloudRoutes
             return Results.Json(new { installationId = installation.Id, token = installation.Token });
         });
 
-        // The latest release is read from the setting TalrelixCloud:LatestVersion (environment TalrelixCloud__LatestVersion).
+        // The latest release is read from the setting TalrelixCloud:LatestVersion (environment TalrelixCloud__LatestVersion),
+        // whether it is important from TalrelixCloud:ImportantUpdate (default false).
         api.MapGet("app-updates/{platform}", (string platform) =>
         {
             var latestVersion = app.Configuration["TalrelixCloud:LatestVersion"] ?? "1.0.0";
+            var isImportant = app.Configuration.GetValue("TalrelixCloud:ImportantUpdate", false);
             return platform.ToLowerInvariant() switch
             {
-                "macos" => Results.Json(new { latestVersion, isImportant = false, storeUrl = "macappstore://itunes.apple.com/app/talrelix" }),
-                "windows" => Results.Json(new { latestVersion, isImportant = false, storeUrl = "ms-windows-store://pdp/?ProductId=TALRELIX" }),
+                "macos" => Results.Json(new { latestVersion, isImportant, storeUrl = "macappstore://itunes.apple.com/app/talrelix" }),
+                "windows" => Results.Json(new { latestVersion, isImportant, storeUrl = "ms-windows-store://pdp/?ProductId=TALRELIX" }),
                 _ => Error("unknown_platform", StatusCodes.Status404NotFound)
             };
         });

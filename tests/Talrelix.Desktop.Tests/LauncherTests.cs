@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using GardaNo.SDK.DotNet;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Talrelix.Core.Abstractions;
@@ -105,6 +106,26 @@ public sealed class LauncherTests
         }
     }
 
+    [AvaloniaTheory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Update_check_shows_a_newer_important_release_from_the_manifest_and_nothing_for_the_current_one(bool newer)
+    {
+        var current = new AssemblyApplicationVersionProvider().GetVersion().Version;
+        await using var profile = await LauncherProfile.StartAsync(new()
+        {
+            ["TalrelixCloud:LatestVersion"] = newer ? "99.0.0" : current,
+            ["TalrelixCloud:ImportantUpdate"] = "true"
+        });
+
+        var updates = profile.Services.GetRequiredService<AppUpdateCoordinator>();
+        await updates.CheckAsync();
+
+        Assert.Equal(newer, updates.IsUpdateAvailable);
+        Assert.Equal(newer, updates.IsImportant);
+        Assert.Equal(newer ? "99.0.0" : string.Empty, updates.LatestVersion);
+    }
+
     /// <summary>
     /// The launcher's graph over a temporary profile folder, pointed at the Talrelix Cloud and GardaNo stand-ins
     /// that it starts on 127.0.0.1.
@@ -128,10 +149,11 @@ public sealed class LauncherTests
 
         public List<Window> Opened { get; } = [];
 
-        public static async Task<LauncherProfile> StartAsync()
+        public static async Task<LauncherProfile> StartAsync(Dictionary<string, string?>? serverSettings = null)
         {
             var directory = Directory.CreateTempSubdirectory("talrelix-launcher-").FullName;
             var builder = WebApplication.CreateSlimBuilder();
+            builder.Configuration.AddInMemoryCollection(serverSettings ?? []);
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
             var server = builder.Build();
