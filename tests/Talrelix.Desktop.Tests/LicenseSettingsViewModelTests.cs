@@ -1,3 +1,5 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Talrelix.Core.Abstractions;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;
@@ -31,10 +33,11 @@ public sealed class LicenseSettingsViewModelTests
         Assert.False(viewModel.IsDebugAccessAvailable);
     }
 
-    [Fact]
-    public async Task AccessGranted_fires_once_when_the_trial_gives_access()
+    [AvaloniaFact]
+    public async Task AccessGranted_fires_once_when_the_trial_gives_access_and_the_cloud_usage_follows_the_saved_provider()
     {
-        var viewModel = CreateViewModel(new AppStoreStandIn());
+        var settings = new MemorySettingsStore();
+        var viewModel = CreateViewModel(new AppStoreStandIn(), settings);
         var granted = 0;
         viewModel.AccessGranted += (_, _) => granted++;
         await viewModel.InitializeAsync();
@@ -48,6 +51,14 @@ public sealed class LicenseSettingsViewModelTests
         Assert.False(viewModel.IsTrialNotStarted);
         Assert.Equal(AppLocalizer.Get("License_TrialTitle"), viewModel.AccessTitle);
         Assert.True(viewModel.HasErrorStatusMessage);
+
+        foreach (var providerId in new[] { AiProviderIds.OpenAi, AiProviderIds.TalrelixCloud })
+        {
+            await settings.SaveAsync(new RewriteSettings { AiProvider = { ProviderId = providerId } });
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(providerId == AiProviderIds.TalrelixCloud, viewModel.ShowCloudUsage);
+            Assert.Equal(providerId != AiProviderIds.TalrelixCloud, viewModel.ShowCloudInactiveNotice);
+        }
     }
 
     [Fact]
@@ -66,7 +77,7 @@ public sealed class LicenseSettingsViewModelTests
         Assert.False(viewModel.HasErrorStatusMessage);
     }
 
-    private LicenseSettingsViewModel CreateViewModel(IAppPurchaseProvider store)
+    private LicenseSettingsViewModel CreateViewModel(IAppPurchaseProvider store, ISettingsStore? settings = null)
     {
         var access = new AppAccessService(
             _secrets,
@@ -78,7 +89,7 @@ public sealed class LicenseSettingsViewModelTests
             new NoTrustedTime(),
             TimeProvider.System,
             isDirect: false);
-        return new LicenseSettingsViewModel(access, new OfflineCommerce(), new OfflineCloud(), new MemorySettingsStore());
+        return new LicenseSettingsViewModel(access, new OfflineCommerce(), new OfflineCloud(), settings ?? new MemorySettingsStore());
     }
 
     private sealed class NoTrustedTime : ITrustedTimeProvider

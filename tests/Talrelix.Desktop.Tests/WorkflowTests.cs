@@ -140,6 +140,9 @@ public sealed class WorkflowTests
             new ShortcutText(),
             harness.Coordinator,
             () => { persisted++; return Task.CompletedTask; });
+        var changed = new List<string?>();
+        viewModel.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        Assert.True(viewModel.HasShortcut);
 
         harness.HotKeys.Refused.Add("X");
         await viewModel.ApplyCapturedShortcutAsync(new KeyboardShortcut { Modifiers = ShortcutModifiers.Control, Key = "X" });
@@ -153,6 +156,7 @@ public sealed class WorkflowTests
 
         Assert.Equal(1, persisted);
         Assert.Equal(["Alt+K"], harness.HotKeys.Active);
+        Assert.Contains(nameof(viewModel.HasShortcut), changed);
         _ = harness.HotKeys.PressAsync();
         await harness.WaitForAsync(() => harness.PopupWindow.IsVisible ? harness.Popup : null);
     }

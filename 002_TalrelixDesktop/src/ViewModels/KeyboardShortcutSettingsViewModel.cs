@@ -21,6 +21,7 @@ public sealed partial class KeyboardShortcutSettingsViewModel : ViewModelBase
     private readonly Func<Task> _persistAsync;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasShortcut))]
     private string _displayText;
 
     [ObservableProperty]
@@ -61,6 +62,8 @@ public sealed partial class KeyboardShortcutSettingsViewModel : ViewModelBase
         hotKeyCoordinator.StatusChanged += OnStatusChanged;
         ResetToDefaultCommand = new AsyncRelayCommand(ResetToDefaultAsync);
     }
+
+    public bool HasShortcut => !string.IsNullOrWhiteSpace(_shortcut.Key);
 
     public string RecordButtonText => IsRecording
         ? AppLocalizer.Get("Shortcut_PressShortcut")

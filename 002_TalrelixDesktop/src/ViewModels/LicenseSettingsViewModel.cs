@@ -57,6 +57,11 @@ public sealed partial class LicenseSettingsViewModel : ViewModelBase
             NotifyAll();
         });
         _settingsStore = settingsStore;
+        _settingsStore.SettingsChanged += (_, settings) => Dispatcher.UIThread.Post(() =>
+        {
+            _providerId = settings.AiProvider.ProviderId;
+            NotifyAll();
+        });
         _debugAccessService = debugAccessService;
         _debugResetService = debugResetService;
 
