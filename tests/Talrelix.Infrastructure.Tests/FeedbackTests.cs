@@ -15,6 +15,8 @@ public sealed class FeedbackTests : IAsyncDisposable
     {
         var options = new GardaNoOptions { BaseUrl = server.BaseAddress, AppKey = "rewrite", PublicApiKey = "test-key" };
         options.Settings.StorageDirectory = storage.SettingsDirectory;
+        // The retry loop could take the just-queued feedback first and leave the test's own attempt "queued".
+        options.Settings.RetryEnabled = false;
         client = GardaNoClient.Initialize(options);
     }
 
