@@ -77,12 +77,13 @@ public sealed partial class SettingsWindow : Window
         };
         appCard.Child = appPanel;
 
+        using var logoStream = AssetLoader.Open(new Uri("avares://Talrelix.Desktop/Assets/Talrelix.png"));
         var logo = new Image
         {
             Width = 88,
             Height = 88,
             VerticalAlignment = VerticalAlignment.Center,
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrelix.Desktop/Assets/Talrelix.png")))
+            Source = new Bitmap(logoStream)
         };
         RenderOptions.SetBitmapInterpolationMode(logo, BitmapInterpolationMode.HighQuality);
         appPanel.Children.Add(logo);

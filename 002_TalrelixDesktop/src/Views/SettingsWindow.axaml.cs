@@ -43,6 +43,7 @@ public sealed partial class SettingsWindow : Window
 
         void UpdateMaximizedState()
         {
+            Classes.Set("maximized", WindowState == WindowState.Maximized);
             if (Content is Grid rootGrid)
             {
                 if (WindowState == WindowState.Maximized)
@@ -278,11 +279,12 @@ public sealed partial class SettingsWindow : Window
 
     private Border CreateSidebar(INameScope nameScope)
     {
+        using var logoStream = AssetLoader.Open(new Uri("avares://Talrelix.Desktop/Assets/Talrelix.png"));
         var logo = new Image
         {
             Width = 40,
             Height = 40,
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrelix.Desktop/Assets/Talrelix.png")))
+            Source = new Bitmap(logoStream)
         };
         RenderOptions.SetBitmapInterpolationMode(logo, BitmapInterpolationMode.HighQuality);
 
