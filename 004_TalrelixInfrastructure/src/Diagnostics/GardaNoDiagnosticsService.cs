@@ -32,12 +32,12 @@ internal sealed partial class GardaNoDiagnosticsService : IAppDiagnosticsService
         try
         {
             if (_started) return;
-            _started = true;
             await _client.RetryPendingAsync(cancellationToken).ConfigureAwait(false);
             await _client.Telemetry.RecordInstallOrUpdateAsync(cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             await _client.Telemetry.StartSessionAsync(cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
+            _started = true;
             await _client.Telemetry.RecordAppDeviceInfoAsync(cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             await _client.Telemetry.RecordAppStartedAsync(cancellationToken: cancellationToken)
