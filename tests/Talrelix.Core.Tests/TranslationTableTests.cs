@@ -88,11 +88,11 @@ public sealed partial class TranslationTableTests
     }
 
     private static IEnumerable<string> SourceFiles(string pattern) =>
-        Directory.EnumerateDirectories(Root, "00*")
-            .Select(part => Path.Combine(part, "src"))
+        Directory.EnumerateDirectories(Root)
+            .Where(part => Directory.EnumerateFiles(part, "*.csproj").Any())
             .Append(Path.Combine(Root, "stubs"))
-            .Where(Directory.Exists)
-            .SelectMany(source => Directory.EnumerateFiles(source, pattern, SearchOption.AllDirectories));
+            .SelectMany(source => Directory.EnumerateFiles(source, pattern, SearchOption.AllDirectories))
+            .Where(file => !file.Split(Path.DirectorySeparatorChar).Any(folder => folder is "bin" or "obj"));
 
     private static string FindRoot([CallerFilePath] string sourceFile = "")
     {
