@@ -28,7 +28,6 @@ public sealed class GardaNoTelemetryClient
 
     public Task<GardaNoTelemetryResult> RecordAppDeviceInfoAsync(IReadOnlyDictionary<string, object?>? additionalData = null, CancellationToken cancellationToken = default)
     {
-        const string eventName = "app_device_info";
         var properties = new Dictionary<string, object?>
         {
             ["source"] = "gardano_sdk_dotnet",
@@ -43,7 +42,7 @@ public sealed class GardaNoTelemetryClient
             ["additionalData"] = additionalData,
         };
         properties["timestampUtc"] = DateTimeOffset.UtcNow.ToString("O");
-        return TrackAsync(eventName, properties, cancellationToken: cancellationToken);
+        return TrackAsync(GardaNoTelemetryEvents.AppDeviceInfo, properties, cancellationToken: cancellationToken);
     }
 
     public async Task<GardaNoTelemetryResult> StartSessionAsync(string? sessionId = null, DateTimeOffset? occurredAt = null, CancellationToken cancellationToken = default)

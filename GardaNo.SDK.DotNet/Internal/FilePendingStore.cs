@@ -109,8 +109,8 @@ internal sealed class FilePendingStore : IPendingStore
             Delete(item.Id);
             size -= item.Body.Length;
         }
-        foreach (var body in Directory.EnumerateFiles(_directory, "*" + BodyExtension))
-            if (!File.Exists(Path.ChangeExtension(body, MetadataExtension))) File.Delete(body);
+        foreach (var bodyPath in Directory.EnumerateFiles(_directory, "*" + BodyExtension))
+            if (!File.Exists(Path.ChangeExtension(bodyPath, MetadataExtension))) File.Delete(bodyPath);
     }
 
     private Task WriteMetadataAsync(PendingItem item, CancellationToken cancellationToken) =>

@@ -102,9 +102,9 @@ public sealed partial class ActionEditorViewModel : ViewModelBase
         if (IsSecurePasswordAction)
         {
             var hasWholeNumberLength = PasswordLength == decimal.Truncate(PasswordLength);
-            if (!hasWholeNumberLength || PasswordLength < 16 || PasswordLength > 256)
+            if (!hasWholeNumberLength || PasswordLength < NativeActionOutputGenerator.MinimumPasswordLength || PasswordLength > NativeActionOutputGenerator.MaximumPasswordLength)
             {
-                ValidationMessage = AppLocalizer.Format("Editor_PasswordLengthValidation", 16, 256);
+                ValidationMessage = AppLocalizer.Format("Editor_PasswordLengthValidation", NativeActionOutputGenerator.MinimumPasswordLength, NativeActionOutputGenerator.MaximumPasswordLength);
                 action = null;
                 return false;
             }

@@ -17,7 +17,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
     private readonly IThemeService _themeService;
     private readonly ILaunchAtLoginService _launchAtLoginService;
     private readonly Func<Task> _persistAsync;
-    private readonly Func<Core.Models.LanguagePreference, Task> _applyLanguageAsync;
+    private readonly Func<LanguagePreference, Task> _applyLanguageAsync;
     private bool _isInitialized;
     private bool _isUpdatingLaunchAtLogin;
 
@@ -53,7 +53,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
         IThemeService themeService,
         ILaunchAtLoginService launchAtLoginService,
         Func<Task> persistAsync,
-        Func<Core.Models.LanguagePreference, Task> applyLanguageAsync)
+        Func<LanguagePreference, Task> applyLanguageAsync)
     {
         _settings = settings;
         _themeService = themeService;
@@ -226,7 +226,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
 
     private async Task PersistSafelyAsync() => await _persistAsync().ConfigureAwait(true);
 
-    private async Task ApplyLanguageSafelyAsync(Core.Models.LanguagePreference preference)
+    private async Task ApplyLanguageSafelyAsync(LanguagePreference preference)
     {
         // Keep the combo box collection mutation out of its own value-change callback.
         await Task.Yield();
@@ -249,7 +249,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
         _ = PersistSafelyAsync();
     }
 
-    partial void OnSelectedLanguageChanged(Core.Models.LanguagePreference value)
+    partial void OnSelectedLanguageChanged(LanguagePreference value)
     {
         OnPropertyChanged(nameof(SelectedLanguageOption));
         _settings.Language = value;

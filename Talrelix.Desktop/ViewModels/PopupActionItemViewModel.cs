@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;

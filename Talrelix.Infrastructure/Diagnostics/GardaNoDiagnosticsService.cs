@@ -2,7 +2,6 @@ using GardaNo.SDK.DotNet;
 using Talrelix.Core.Abstractions;
 using Talrelix.Core.Localization;
 using Talrelix.Core.Models;
-using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
 
 namespace Talrelix.Infrastructure.Diagnostics;
