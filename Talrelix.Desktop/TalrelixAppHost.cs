@@ -37,10 +37,10 @@ public static class TalrelixAppHost
         ArgumentNullException.ThrowIfNull(services);
 
         var settings = LoadSavedGeneralSettings(services);
-        var startInBackground = !Array.Exists(
+        var showSettingsOnStartup = !Array.Exists(
             args,
             static arg => StringComparer.OrdinalIgnoreCase.Equals(arg, BackgroundArgument));
-        App.ConfigureServices(services, startInBackground, settings);
+        App.ConfigureServices(services, showSettingsOnStartup, settings);
     }
 
     /// <summary>

@@ -359,7 +359,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
     private static TalrelixCloudQuotaStatus CreateQuotaStatus(QuotaResponse quota)
     {
         // Top-ups are not spendable during a trial.
-        var asset = !quota.IsTrial && quota.TopUpRemainingMicroChf > 0;
+        var hasTopUpCredit = !quota.IsTrial && quota.TopUpRemainingMicroChf > 0;
         return new TalrelixCloudQuotaStatus(
             quota.CanRewrite,
             quota.SubscriptionState,
@@ -367,7 +367,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
             quota.PeriodEndsAt,
             quota.UsagePercent,
             quota.Level,
-            asset,
+            hasTopUpCredit,
             quota.TopUpUsagePercent,
             quota.TopUpLevel ?? "normal");
     }
@@ -425,7 +425,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
             _entitlementsSynchronized = false;
         }
 
-        throw new TalrelixCloudAccessException("invalid_installation_token", AppLocalizer.Get("Cloud_AuthenticationFailed"), 401);
+        throw new TalrelixCloudAccessException("invalid_installation_token", AppLocalizer.Get("Cloud_AuthenticationFailed"), (int)HttpStatusCode.Unauthorized);
     }
 
     private async Task<InstallationSession> EnsureInstallationAsync(CancellationToken cancellationToken)
@@ -597,9 +597,7 @@ public sealed class TalrelixCloudService : ITalrelixCloudService, ITalrelixComme
 
     private static TalrelixCloudAccessException CreateConnectionException(Exception exception)
     {
-        const string code = "cloud_connection_failed";
-        string message = AppLocalizer.Get("Cloud_ConnectionFailed");
-        return new TalrelixCloudAccessException(code, message, innerException: exception);
+        return new TalrelixCloudAccessException("cloud_connection_failed", AppLocalizer.Get("Cloud_ConnectionFailed"), innerException: exception);
     }
 
     public static Uri GetConfiguredBaseUri()

@@ -3,11 +3,11 @@ using System.Collections.Frozen;
 namespace Talrelix.Core.Localization;
 
 /// <summary>
-/// Локалізація UI без зовнішніх посилань. Покриває англ., франц., нім., італ., іспан., порт., голланд.
+/// UI localization without outside references. Covers English, French, German, Italian, Spanish, Portuguese and Dutch.
 /// </summary>
 public static partial class AppLocalizer
 {
-    /// <summary>Возвращает локализованную строку для текущей культуры приложения.</summary>
+    /// <summary>Returns the localized string for the application's current culture.</summary>
     public static string Get(string key)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
@@ -15,7 +15,7 @@ public static partial class AppLocalizer
         return Get(key, ApplicationCulture.Current.TwoLetterISOLanguageName);
     }
 
-    /// <summary>Возвращает локализованную строку для указанного двухбуквенного кода языка.</summary>
+    /// <summary>Returns the localized string for the given two-letter language code.</summary>
     public static string Get(string key, string language)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
@@ -25,7 +25,7 @@ public static partial class AppLocalizer
             : key;
     }
 
-    /// <summary>Локализированная строка с <see cref="string.Format(IFormatProvider?, string, object?[])"/>.</summary>
+    /// <summary>The localized string formatted with <see cref="string.Format(IFormatProvider?, string, object?[])"/>.</summary>
     public static string Format(string key, params object[] arguments) =>
         string.Format(ApplicationCulture.Current, Get(key), arguments);
 

@@ -32,8 +32,8 @@ public static class AppPurchaseCatalog
 
     /// <summary>
     /// Products that are allowed to influence Cloud Access entitlement state.
-    /// 为什么要让云端权益列表显式维护：
-    /// 避免把无关的非消耗型商品误判为云端权益。
+    /// The list is kept explicitly so that unrelated non-consumable products
+    /// are not mistaken for a cloud entitlement.
     /// </summary>
     public static IReadOnlySet<string> CloudProductIds { get; } = new HashSet<string>(
     [

@@ -17,7 +17,7 @@ public static class RewriteSettingsValidator
     {
         ArgumentNullException.ThrowIfNull(settings);
 
-        if (settings.SchemaVersion != 1)
+        if (settings.SchemaVersion != RewriteSettings.CurrentSchemaVersion)
         {
             throw new SettingsValidationException(
                 $"Unsupported settings schema version '{settings.SchemaVersion}'.");

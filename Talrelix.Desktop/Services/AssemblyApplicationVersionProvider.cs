@@ -8,14 +8,14 @@ public sealed class AssemblyApplicationVersionProvider : IApplicationVersionProv
     public ApplicationVersionInfo GetVersion()
     {
         var assembly = Assembly.GetEntryAssembly();
-        var informationalVersion = assembly?
+        var versionParts = assembly?
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion
             .Split('+', 2);
-        var version = informationalVersion?[0]
+        var version = versionParts?[0]
             ?? assembly?.GetName().Version?.ToString(3)
             ?? string.Empty;
-        var buildNumber = informationalVersion is { Length: 2 } ? informationalVersion[1] : null;
+        var buildNumber = versionParts is { Length: 2 } ? versionParts[1] : null;
         return new ApplicationVersionInfo(version, buildNumber);
     }
 }

@@ -82,10 +82,8 @@ public static class CloudUsageGaugeIconFactory
 
     private static Pen CreatePen(Color color)
     {
-        var brush = new SolidColorBrush(color);
-
         return new Pen(
-            brush,
+            new SolidColorBrush(color),
             StrokeThickness)
         {
             LineCap = PenLineCap.Round,
