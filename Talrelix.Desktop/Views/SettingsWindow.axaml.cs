@@ -788,7 +788,7 @@ public sealed partial class SettingsWindow : Window
         var key = e.Key switch
         {
             >= Key.A and <= Key.Z or >= Key.F1 and <= Key.F24 or Key.Space => e.Key.ToString(),
-            >= Key.D0 and <= Key.D9 => ((int)(e.Key - Key.D0)).ToString(),
+            >= Key.D0 and <= Key.D9 => (e.Key - Key.D0).ToString(),
             _ => null
         };
         if (key is null)

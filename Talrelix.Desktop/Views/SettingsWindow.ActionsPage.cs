@@ -208,9 +208,8 @@ public sealed partial class SettingsWindow : Window
             return;
         }
 
-        var storageProvider = StorageProvider;
-        var suggestedFileName = sanitizeFileName(viewModel.GetDefaultExportFileName()) + ".json";
-        var file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var suggestedFileName = SanitizeFileName(viewModel.GetDefaultExportFileName()) + ".json";
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = AppLocalizer.Get("Actions_ExportDialogTitle"),
             SuggestedFileName = suggestedFileName,
@@ -241,8 +240,7 @@ public sealed partial class SettingsWindow : Window
             return;
         }
 
-        var storageProvider = StorageProvider;
-        var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = AppLocalizer.Get("Actions_ImportDialogTitle"),
             AllowMultiple = false,
@@ -264,7 +262,7 @@ public sealed partial class SettingsWindow : Window
         await viewModel.ImportActionsAsync(stream);
     }
 
-    private static string sanitizeFileName(string fileName)
+    private static string SanitizeFileName(string fileName)
     {
         var invalidChars = Path.GetInvalidFileNameChars();
         var sanitized = new string(fileName

@@ -13,14 +13,14 @@ namespace Talrelix.Desktop.Views;
 public sealed partial class SettingsWindow : Window
 {
     private static IDataTemplate CreateAccentColorItemTemplate() =>
-        new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_3(null!));
+        new FuncDataTemplate<object>((_, _) => (Control)ComboBoxItemTemplates.BuildAccentColorItem(null!));
 
     private static IDataTemplate CreateProviderItemTemplate() =>
-        new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_3.Build_4(null!));
+        new FuncDataTemplate<object>((_, _) => (Control)ComboBoxItemTemplates.BuildProviderItem(null!));
 
-    private partial class XamlClosure_3
+    private partial class ComboBoxItemTemplates
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildAccentColorItem(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
@@ -44,7 +44,7 @@ public sealed partial class SettingsWindow : Window
             return panel;
         }
 
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildProviderItem(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
